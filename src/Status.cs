@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Linq;
 using UnityEngine;
-using QUATELIN.Messages;
+using static QUATELIN.Messages;
 using QuatelinSDK;
 
 namespace QUATELIN {
@@ -403,11 +403,11 @@ namespace QUATELIN {
         ActuationCommons.firstTouchDIVER.ResetActuation();
         if (ActuationCommons.firstTouchDIVER.isConnected) {
           if (ActuationCommons.firstTouchDIVER.handSide == HAND_SIDE.RIGHT) {
-            ActuationCommons.actBytesToSendFirst = ActuationCommons.nullActPacket;
+            ActuationCommons.actBytesToSendFirst = (byte[])ActuationCommons.nullActPacket.Clone();
             ActuationCommons.SendBytesActToDevice(ActuationCommons.firstTouchDIVER.handSide.ToString());
             ActuationCommons.queueFirst.Clear();
           } else {
-            ActuationCommons.actBytesToSendSecond = ActuationCommons.nullActPacket;
+            ActuationCommons.actBytesToSendSecond = (byte[])ActuationCommons.nullActPacket.Clone();
             ActuationCommons.SendBytesActToDevice(ActuationCommons.secondTouchDIVER.handSide.ToString());
             ActuationCommons.queueSecond.Clear();
           }
@@ -427,11 +427,11 @@ namespace QUATELIN {
         ActuationCommons.secondTouchDIVER.ResetActuation();
         if (ActuationCommons.secondTouchDIVER.isConnected) {
           if (ActuationCommons.secondTouchDIVER.handSide == HAND_SIDE.LEFT) {
-            ActuationCommons.actBytesToSendSecond = ActuationCommons.nullActPacket;
+            ActuationCommons.actBytesToSendSecond = (byte[])ActuationCommons.nullActPacket.Clone();
             ActuationCommons.SendBytesActToDevice(ActuationCommons.secondTouchDIVER.handSide.ToString());
             ActuationCommons.queueSecond.Clear();
           } else {
-            ActuationCommons.actBytesToSendFirst = ActuationCommons.nullActPacket;
+            ActuationCommons.actBytesToSendFirst = (byte[])ActuationCommons.nullActPacket.Clone();
             ActuationCommons.SendBytesActToDevice(ActuationCommons.firstTouchDIVER.handSide.ToString());
             ActuationCommons.queueFirst.Clear();
           }

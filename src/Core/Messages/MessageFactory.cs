@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Globalization;
 using System.Reflection;
-using QUATELIN.Messages;
+using static QUATELIN.Messages;
 
 namespace QUATELIN
 {

@@ -272,6 +272,8 @@ namespace QUATELIN
             }
         }
 
+        public interface IQuateLinMessage { }
+
         public interface IQuateLinMessageCustomSerialization : IQuateLinMessage
         {
             string Serialize();

@@ -7,10 +7,10 @@ namespace QUATELIN
         public bool Propagate { get; private set; }
         public string Description { get; private set; }
 
-        public QuateLinErrorAttribute(bool propagate, string description)
+        public QuateLinErrorAttribute(bool autoRetryOnError, string errorMessage)
         {
-            Propagate = propagate;
-            Description = description;
+            Propagate = autoRetryOnError;
+            Description = errorMessage;
         }
     }
 

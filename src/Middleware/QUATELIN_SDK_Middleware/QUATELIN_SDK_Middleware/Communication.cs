@@ -1,4 +1,4 @@
-using Messages;
+using static QUATELIN.Messages;
 using System;
 using System.Text;
 using System.Timers;
@@ -80,11 +80,11 @@ namespace QUATELIN
                 case (byte)MESSAGE.GetConfigParam:
                     switch (Utils.GetConfigParamID(dataBytes))
                     {
-                        case (byte)ConfigParamID.FirmwareVersionSelection:
+                        case (byte)ConfigParam.FW_REVISION:
                             QuatelinLogger.Log(LogLevel.DEBUG, PackTag.RES, Utils.logHexPack(dataBytes), (DeviceID)deviceID, PackDescription.GetConfigParam_FV);
                             Status.ManageDeviceFirmwareResponse(dataBytes, deviceID);
                             break;
-                        case (byte)ConfigParamID.ImuSampleRateSelection:
+                        case (byte)ConfigParam.IMU_SAMPLE_RATE:
                             QuatelinLogger.Log(LogLevel.DEBUG, PackTag.RES, Utils.logHexPack(dataBytes), (DeviceID)deviceID, PackDescription.ImuSampleRateSelection);
                             Status.ManageGetImuSampleRateResponse(dataBytes, deviceID);
                             break;
@@ -94,7 +94,7 @@ namespace QUATELIN
                 case (byte)MESSAGE.SetConfigParam:
                     switch (Utils.GetConfigParamID(dataBytes))
                     {
-                        case (byte)ConfigParamID.ImuSampleRateSelection:
+                        case (byte)ConfigParam.IMU_SAMPLE_RATE:
                             QuatelinLogger.Log(LogLevel.DEBUG, PackTag.RES, Utils.logHexPack(dataBytes), (DeviceID)deviceID, PackDescription.ImuSampleRateSelection);
                             Status.ManageSetImuSampleRateResponse(dataBytes, deviceID);
                             break;
@@ -179,6 +179,7 @@ namespace QUATELIN
         {
             _trackingBridge = new TrackingBridge();
             _trackingBridge.Start();
+            ResponseEvents.ResponseReceived += (sender, e) => SendMessageToMiddleware(e.DataBytes, e.DeviceID);
 
             Status = new Status();
 
@@ -256,13 +257,13 @@ namespace QUATELIN
                     {
                         ActuationCommons.setForce(msgElts[1], msgElts[2], msgElts[3], msgElts[9]);
                         ActuationCommons.setTemperature(msgElts[4], msgElts[9]);
-                        ActuationCommons.setTexture(msgElts[5], msgElts[6], msgElts[7], msgElts[8], msgElts[9], msgElts[10]);
+                        ActuationCommons.setTexture(msgElts[5], msgElts[6], msgElts[7], msgElts[8], "100", msgElts[9]);
                     }
                     else
                     {
                         ActuationCommons.setForce(msgElts[1], msgElts[2], msgElts[3], msgElts[9], msgElts[10]);
                         ActuationCommons.setTemperature(msgElts[4], msgElts[9], msgElts[10]);
-                        ActuationCommons.setTexture(msgElts[5], msgElts[6], msgElts[7], msgElts[8], msgElts[9], msgElts[10], msgElts[11]);
+                        ActuationCommons.setTexture(msgElts[5], msgElts[6], msgElts[7], msgElts[8], "100", msgElts[9], msgElts[10]);
                     }
 
                     return;

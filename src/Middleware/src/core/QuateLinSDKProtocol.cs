@@ -448,14 +448,14 @@ namespace QUATELIN
             if (trackingAlgoMode == TRACKING_ALGO_MODE.REMOTE)
             {
                 
-                switch (clientVersion)
+                switch (trackingClientVersion)
                 {
-                    case CLIENT_VERSION.V0:
+                    case TRACKING_CLIENT_VERSION.V0:
                         break;
-                    case CLIENT_VERSION.V1:
+                    case TRACKING_CLIENT_VERSION.V1:
                         message = "Tracking:";
                         break;
-                    case CLIENT_VERSION.V2:
+                    case TRACKING_CLIENT_VERSION.V2:
                         message = "Tracking:";
                         break;
                     default:

@@ -148,6 +148,54 @@ namespace QUATELIN
         REQUEST = 7
     }
 
+    public enum BytesIndexPositions
+    {
+        PREAMBLE = 0,
+        PACK_ID = 1,
+        PACK_PAYLOAD_SIZE_0 = 2,
+        PACK_PAYLOAD_SIZE_1 = 3
+    }
+
+    public enum RequestPackIdDevice : byte
+    {
+        CONNECTION_CONFIRM = 0,
+        GET_DEVICE_STATUS = 1,
+        CONFIG_PARAM = 2,
+        SET_PARAM_VALUE = 3,
+        PING = 4,
+        TEXTURE_START = 5,
+        TEXTURE_DATA = 6,
+        TEXTURE_STOP = 7,
+        IMU_CALIBRATE = 8,
+        ENABLE_SLAVE_BLE = 9,
+        ENABLE_RUNNING = 14,
+        ACT_AND_TRACK_DATA = 15
+    }
+
+    public enum RequestPackIdDonlge : byte
+    {
+        FW_REV = 0,
+        BLE_SCAN_ENABLE = 1,
+        BLE_GET_SCAN_LIST = 2,
+        BLE_CONNECT_DEVICE = 3,
+        BLE_GET_CONNECTED_DEVICES = 4,
+        BLE_RELEASE_DEVICE = 5
+    }
+
+    /// <summary>
+    /// Byte 1 of a good response pack: the pack id of the request it answers
+    /// </summary>
+    public enum MESSAGE : byte
+    {
+        ConnectConfirm = 0,
+        GetDeviceStatus = 1,
+        GetConfigParam = 2,
+        SetConfigParam = 3,
+        EnableRunning = 14,
+        S_T = 15,
+        ActuationRequest = 16
+    }
+
 
 
     public enum DongleType

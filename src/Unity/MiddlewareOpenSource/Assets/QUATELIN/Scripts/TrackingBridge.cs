@@ -8,6 +8,7 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using static QUATELIN.Communication;
 using System.Linq;
+using QuatelinSDK;
 
 namespace QUATELIN
 {

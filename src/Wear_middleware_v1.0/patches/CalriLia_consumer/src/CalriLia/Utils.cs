@@ -147,12 +147,12 @@ namespace QUATELIN
             // check track data selection
             switch (type)
             {
-                case TRACK_DATA_SELECTION.ImuTemperature:
+                case TRACK_DATA_SELECTION.IMUTemperature:
                     {
                         return ConvertImuTemperature(data);
                     }
 
-                case TRACK_DATA_SELECTION.TOFRange:
+                case TRACK_DATA_SELECTION.ToFRange:
                     {
                         return ConvertToFRange(data);
                     }
@@ -164,7 +164,7 @@ namespace QUATELIN
                     }
 
 
-                case TRACK_DATA_SELECTION.FsarRaw:
+                case TRACK_DATA_SELECTION.FsarSensorRaw:
                     {
 
                         return ConvertFSAR(data);
