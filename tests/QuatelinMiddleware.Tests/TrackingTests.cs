@@ -49,6 +49,10 @@ namespace QuatelinMiddleware.Tests
             Assert.False(TrackingCommons.remote_algo_activated);
             Client("StartCalibration~StopFromClient~");
             Assert.False(TrackingCommons.remote_algo_activated);
+            Client("StartFromClient~");
+            Track(0);
+            Assert.StartsWith("Tracking:TrackType1:215:", NextToClient("Tracking:"));
+            Client("StopFromClient~");
 
             Middleware.SendMessageFromUIToMiddleware("StartCalibration");
             Assert.True(TrackingCommons.remote_algo_activated);

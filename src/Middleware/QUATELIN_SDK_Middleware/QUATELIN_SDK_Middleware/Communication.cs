@@ -198,6 +198,7 @@ namespace QUATELIN
 
         private void StartFromClientReceived()
         {
+            TrackingCommons.remote_algo_activated = true;
         }
 
         private void StopFromClientReceived()
