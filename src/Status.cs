@@ -82,7 +82,7 @@ namespace QUATELIN {
             return;
 
         // check low battery
-        if (!AreBatteryLevelsAboveMinimum())
+        if (!AreBatteryLevelsAboveMinimum(deviceID))
         {
             QuatelinLogger.Log(
                 logLevel: LogLevel.ERROR,
@@ -94,7 +94,7 @@ namespace QUATELIN {
         }
 
         // check thimbles
-        if (!AtLeastOneThimbleConnected())
+        if (!AtLeastOneThimbleConnected(deviceID))
         {
             QuatelinLogger.Log(
                 logLevel: LogLevel.ERROR,
@@ -104,7 +104,7 @@ namespace QUATELIN {
             SetStatusCode(StatusCode.CONNECT_THIMBLE);
             DisconnectDevice((int)deviceID);
         }
-        if (!AllThimblesOk())
+        if (!AllThimblesOk(deviceID))
         {
             QuatelinLogger.Log(
                 logLevel: LogLevel.ERROR,
@@ -152,7 +152,7 @@ namespace QUATELIN {
       };
 
       if (tdFwVersion.Master.Equals(tdFwVersion.Slave1) & tdFwVersion.Master.Equals(tdFwVersion.Slave2)) {
-        if (Convert.ToSingle(tdFwVersion.Master) < Convert.ToSingle(QuatelinSdkConstants.firmwareVersionNeeded)) {
+        if (new Version(tdFwVersion.Master) < new Version(QuatelinSdkConstants.firmwareVersionNeeded)) {
           QuatelinLogger.Log(
             logLevel: LogLevel.ERROR,
             packTag: PackTag.RES,
@@ -166,6 +166,11 @@ namespace QUATELIN {
           SetStatusCode(StatusCode.OK);
           UpdateFirmwareVersionOnDevice(deviceID, tdFwVersion, true);
         }
+      } else {
+        // master and slaves on different firmware
+        QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, StatusCode.FIRMWARE_COMPATIBILITY.ToString(), (DeviceID)deviceID, PackDescription.None);
+        SetStatusCode(StatusCode.FIRMWARE_COMPATIBILITY);
+        UpdateFirmwareVersionOnDevice(deviceID, tdFwVersion, false);
       }
     }
 
@@ -372,7 +377,8 @@ namespace QUATELIN {
           else
             ActuationCommons.secondTouchDIVER.CurrentStatus = CURRENT_STATUS.CONNECTED;
 
-          Communication.TimeoutOnConnection.Stop();
+          if (ActuationCommons.firstTouchDIVER.CurrentStatus != CURRENT_STATUS.CONNECTING && ActuationCommons.secondTouchDIVER.CurrentStatus != CURRENT_STATUS.CONNECTING)
+            Communication.TimeoutOnConnection.Stop();
         }
         PendingEnableRunningON = false;
       }
@@ -408,7 +414,7 @@ namespace QUATELIN {
             ActuationCommons.queueFirst.Clear();
           } else {
             ActuationCommons.actBytesToSendSecond = (byte[])ActuationCommons.nullActPacket.Clone();
-            ActuationCommons.SendBytesActToDevice(ActuationCommons.secondTouchDIVER.handSide.ToString());
+            ActuationCommons.SendBytesActToDevice(ActuationCommons.firstTouchDIVER.handSide.ToString());
             ActuationCommons.queueSecond.Clear();
           }
 
@@ -432,7 +438,7 @@ namespace QUATELIN {
             ActuationCommons.queueSecond.Clear();
           } else {
             ActuationCommons.actBytesToSendFirst = (byte[])ActuationCommons.nullActPacket.Clone();
-            ActuationCommons.SendBytesActToDevice(ActuationCommons.firstTouchDIVER.handSide.ToString());
+            ActuationCommons.SendBytesActToDevice(ActuationCommons.secondTouchDIVER.handSide.ToString());
             ActuationCommons.queueFirst.Clear();
           }
 
@@ -461,20 +467,20 @@ namespace QUATELIN {
       }
     }
 
-    public static bool AreBatteryLevelsAboveMinimum() {
+    public static bool AreBatteryLevelsAboveMinimum(int deviceID) {
       int firstBatteryLevel = _statusDevices.firstDevice.batteryLevel;
-      firstBatteryLevel  = _statusDevices.firstDevice.isConnected ? firstBatteryLevel : 100;
+      firstBatteryLevel  = _statusDevices.firstDevice.isConnected && deviceID == 0 ? firstBatteryLevel : 100;
       int secondBatteryLevel = _statusDevices.secondDevice.batteryLevel;
-      secondBatteryLevel = _statusDevices.secondDevice.isConnected ? secondBatteryLevel : 100;
+      secondBatteryLevel = _statusDevices.secondDevice.isConnected && deviceID == 1 ? secondBatteryLevel : 100;
       int batteryLevel = firstBatteryLevel < secondBatteryLevel ? firstBatteryLevel : secondBatteryLevel;
       return batteryLevel >= 10;
     }
 
-    public static bool AtLeastOneThimbleConnected()
+    public static bool AtLeastOneThimbleConnected(int deviceID)
     {
       bool noThimble = false;
 
-      if (_statusDevices.firstDevice.isConnected)
+      if (_statusDevices.firstDevice.isConnected && deviceID == 0)
       {
         if (!_statusDevices.firstDevice.isSlave1Connected &&
             !_statusDevices.firstDevice.isSlave2Connected &&
@@ -484,7 +490,7 @@ namespace QUATELIN {
         }
       }
 
-      if (_statusDevices.secondDevice.isConnected)
+      if (_statusDevices.secondDevice.isConnected && deviceID == 1)
       {
         if (!_statusDevices.secondDevice.isSlave1Connected &&
             !_statusDevices.secondDevice.isSlave2Connected &&
@@ -497,9 +503,9 @@ namespace QUATELIN {
       return !noThimble;
     }
 
-    public static bool AllThimblesOk()
+    public static bool AllThimblesOk(int deviceID)
     {
-      if (_statusDevices.firstDevice.isConnected)
+      if (_statusDevices.firstDevice.isConnected && deviceID == 0)
       {
         if ( (_statusDevices.firstDevice.isMasterConnected && _statusDevices.firstDevice.isMasterThimbleWrong) ||
           (_statusDevices.firstDevice.isSlave1Connected && _statusDevices.firstDevice.isSlave1ThimbleWrong) ||
@@ -509,7 +515,7 @@ namespace QUATELIN {
         }
       }
 
-      if (_statusDevices.secondDevice.isConnected)
+      if (_statusDevices.secondDevice.isConnected && deviceID == 1)
       {
         if ((_statusDevices.secondDevice.isMasterConnected && _statusDevices.secondDevice.isMasterThimbleWrong) ||
             (_statusDevices.secondDevice.isSlave1Connected && _statusDevices.secondDevice.isSlave1ThimbleWrong) ||

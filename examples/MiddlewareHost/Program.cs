@@ -46,13 +46,17 @@ namespace MiddlewareHost
                 QuatelinSdkProtocol quatelinSdkProtocol = new QuatelinSdkProtocol();
                 byte[][] lastActuation = { (byte[])ActuationCommons.nullActPacket.Clone(), (byte[])ActuationCommons.nullActPacket.Clone() };
 
-                while (!inputEnded || !clientLines.IsEmpty)
+                while (true)
                 {
+                    // the pass after the last client line still hands in the bracelets' answers to it
+                    bool lastPass = inputEnded && clientLines.IsEmpty;
                     for (int deviceID = 0; deviceID < bracelets.Length; deviceID++)
                     {
                         while (bracelets[deviceID].TryTakeAnswer(out byte[] answer))
                             middleware.ResponseEvents.OnResponseReceived(new ResponseEvents.ResponseReceivedEventArgs(answer, deviceID));
                     }
+                    if (lastPass)
+                        break;
 
                     while (clientLines.TryDequeue(out string line))
                         middleware.SendFromSDKToMiddleware(Encoding.ASCII.GetBytes(line));

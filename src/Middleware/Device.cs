@@ -133,14 +133,14 @@ namespace QUATELIN
         {
             string[] strTab = str.Split(new char[] { ';' });
 
-            if (strTab.Length < 3) return;
+            if (strTab.Length < 8) return;
 
             uint k = 0;
-            for (int i = 0; i < 2; i++) force[i] = float.Parse(strTab[k++]);
+            force = new float[] { float.Parse(strTab[k++]), float.Parse(strTab[k++]) };
 
             volume = float.Parse(strTab[k++]);
 
-            for (int i = 0; i < 3; i++) velocity[i] = float.Parse(strTab[k++]);
+            velocity = new float[] { float.Parse(strTab[k++]), float.Parse(strTab[k++]), float.Parse(strTab[k++]) };
 
             temperature = float.Parse(strTab[k++]);
             textureId = int.Parse(strTab[k++]);
@@ -152,11 +152,11 @@ namespace QUATELIN
                 return;
 
             int k = 0;
-            for (int i = 0; i < 2; i++) force[i] = bytes[k++] / MAX_VOLUME;
+            force = new float[] { bytes[k++] / MAX_VOLUME, bytes[k++] / MAX_VOLUME };
 
             volume = bytes[k++];
 
-            for (int i = 0; i < 3; i++) velocity[i] = bytes[k++] / MAX_VOLUME;
+            velocity = new float[] { bytes[k++] / MAX_VOLUME, bytes[k++] / MAX_VOLUME, bytes[k++] / MAX_VOLUME };
 
             temperature = bytes[k++] / MAX_VOLUME;
             textureId = bytes[k];
@@ -173,7 +173,7 @@ namespace QUATELIN
             {
                 Convert.ToByte(_force[0] * MAX_VOLUME),
                 Convert.ToByte(_force[1] * MAX_VOLUME),
-                Convert.ToByte(_force[2] * MAX_VOLUME),
+                Convert.ToByte(_volume),
                 Convert.ToByte(_velocity[0] * MAX_VOLUME),
                 Convert.ToByte(_velocity[1] * MAX_VOLUME),
                 Convert.ToByte(_velocity[2] * MAX_VOLUME),

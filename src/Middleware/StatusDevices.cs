@@ -119,7 +119,10 @@ namespace QUATELIN
 
         public object Clone()
         {
-            return (StatusDevices)this.MemberwiseClone();
+            StatusDevices clone = (StatusDevices)this.MemberwiseClone();
+            clone.firstDevice = (Device)firstDevice.Clone();
+            clone.secondDevice = (Device)secondDevice.Clone();
+            return clone;
         }
 
         public class Device : ICloneable

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
@@ -85,6 +87,60 @@ namespace QuatelinMiddleware.Tests
 
             Assert.Equal((int)expected, (int)Data(LastToClient("MW_STATUS"))["statusCode"]);
             Assert.Equal(runningOff, PacksTo(0).Any(pack => pack.SequenceEqual(QuatelinSdkConstants.ENABLING_RUNNING_OFF)));
+
+            // a good bracelet connecting next is not refused for the other one's state
+            Connect(1, Good(HAND_SIDE.LEFT));
+            Assert.DoesNotContain(PacksTo(1), pack => pack.SequenceEqual(QuatelinSdkConstants.ENABLING_RUNNING_OFF));
+        }
+
+        [Fact]
+        public void FirmwareIsComparedAsAVersionOnAllThreeThimbles()
+        {
+            Connect(0, Good(), answer =>
+            {
+                if (answer[1] == (byte)MESSAGE.GetConfigParam && answer[4] == (byte)ConfigParam.FW_REVISION)
+                {
+                    answer[7] = 3;
+                    answer[answer.Length - 1] = protocol.ComputePackChecksum(answer, answer.Length - 2);
+                }
+                return answer;
+            });
+            Assert.Equal((int)StatusCode.FIRMWARE_COMPATIBILITY, (int)Data(LastToClient("MW_STATUS"))["statusCode"]);
+            Assert.Contains(protocol.RequestGetDeviceStatus(), PacksTo(0));
+            Reset();
+
+            TouchDiverSettings settings = Good();
+            settings.Firmware = "1.10";
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Connect(0, settings);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal((int)StatusCode.FIRMWARE_COMPATIBILITY, (int)Data(LastToClient("MW_STATUS"))["statusCode"]);
+        }
+
+        [Fact]
+        public void ARefusedBraceletResetsOnlyTheActuationOfItsOwnHand()
+        {
+            TouchDiverSettings lowBattery = Good(HAND_SIDE.LEFT);
+            lowBattery.Battery = 5;
+            Connect(1, Good(HAND_SIDE.RIGHT));
+            Client("StartCalibration~");
+            ActuationCommons.queueFirst.Clear();
+            Connect(0, lowBattery);
+            Assert.Empty(ActuationCommons.queueFirst);
+            Reset();
+
+            Connect(0, Good(HAND_SIDE.LEFT));
+            Client("StartCalibration~");
+            ActuationCommons.queueSecond.Clear();
+            Connect(1, lowBattery);
+            Assert.Empty(ActuationCommons.queueSecond);
         }
 
         [Fact]
@@ -102,15 +158,27 @@ namespace QuatelinMiddleware.Tests
         }
 
         [Fact]
-        public void ABraceletThatNeverConfirmsIsDisconnectedAfterTheTimeout()
+        public void BraceletsThatNeverConfirmAreDisconnectedAfterTheTimeout()
         {
-            TouchDiverSettings settings = Good();
-            settings.Confirms = false;
+            TouchDiverSettings silent = Good();
+            silent.Confirms = false;
+            TouchDiverSettings silentLeft = Good(HAND_SIDE.LEFT);
+            silentLeft.Confirms = false;
 
-            Connect(0, settings);
+            Connect(0, silent);
+            Thread.Sleep(2000);
+            Stopwatch sinceSecond = Stopwatch.StartNew();
+            Connect(1, silentLeft);
 
             Assert.DoesNotContain(StatusEvents, e => e.CurrentStatus == CURRENT_STATUS.DISCONNECTED);
-            Assert.True(SpinWait.SpinUntil(() => StatusEvents.Any(e => e.DeviceID == DeviceID.First && e.CurrentStatus == CURRENT_STATUS.DISCONNECTED), 7000));
+            Assert.True(SpinWait.SpinUntil(() => StatusEvents.Count(e => e.CurrentStatus == CURRENT_STATUS.DISCONNECTED) == 2, 8000));
+            Assert.True(sinceSecond.ElapsedMilliseconds >= 4500, sinceSecond.ElapsedMilliseconds + " ms");
+            Reset();
+
+            // a bracelet that reaches RUNNING leaves the other one's timeout running
+            Connect(1, silentLeft);
+            Connect(0, Good());
+            Assert.True(SpinWait.SpinUntil(() => StatusEvents.Any(e => e.DeviceID == DeviceID.Second && e.CurrentStatus == CURRENT_STATUS.DISCONNECTED), 7000));
         }
 
         [Fact]

@@ -35,7 +35,8 @@ namespace QuatelinMiddleware.Tests
                 host.StandardInput.WriteLine("{\"type\":\"MW_GET_STATUS\"}~StartCalibration~");
                 host.StandardInput.WriteLine("force:0.5:0.8:0:RIGHT~");
                 Assert.True(SpinWait.SpinUntil(() => text(output).Contains("Tracking:TrackType1:215:135:0:55:55:195:0:245~")
-                    && text(errors).Contains("TouchDIVER RIGHT: actuation BC  E1  64"), 10000), text(output));
+                    && text(errors).Contains("TouchDIVER RIGHT: actuation BC  E1  00"), 10000), text(output));
+                host.StandardInput.WriteLine("RAW_DATA_ON~");
                 host.StandardInput.Close();
                 Assert.True(host.WaitForExit(10000));
                 Assert.Equal(0, host.ExitCode);
@@ -46,6 +47,9 @@ namespace QuatelinMiddleware.Tests
             Assert.Contains(statuses, status => (string)status["status"] == "RUNNING" && (int)status["statusCode"] == 103
                 && status["connectedDevices"].Select(device => (string)device["handSide"]).SequenceEqual(new[] { "RIGHT", "LEFT" }));
             Assert.Equal("IDLE", (string)statuses.Last()["status"]);
+            // the answers to the last line still reach the client, and only the low-battery bracelet was refused
+            Assert.Contains("\"type\":\"RAW_DATA\"", text(output));
+            Assert.DoesNotContain("TouchDIVER RIGHT: running off", text(errors));
         }
     }
 }

@@ -26,6 +26,21 @@ namespace QuatelinMiddleware.Tests
             Assert.Equal(42, back.Index.TimeOfFlight.Distance);
             Assert.Equal(7f, back.Thumb.Gyroscope.Y);
             Assert.Equal(-1f, back.Palm.Accelerometer.Z);
+
+            // a local timestamp is written as the same instant
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Rome");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                message.Timestamp = timestamp.ToLocalTime();
+                Assert.Equal(new DateTimeOffset(timestamp).ToUnixTimeMilliseconds(), (long)JObject.Parse(MessageSerializer.Serialize(message))["ts"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

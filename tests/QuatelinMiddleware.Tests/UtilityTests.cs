@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -18,6 +19,7 @@ namespace QuatelinMiddleware.Tests
             Assert.Equal("A1:B2:C3:D4:E5:F6", fromString.ToString());
             Assert.Equal(fromBytes, fromString);
             Assert.NotEqual(new MacAddress("A1B2C3D4E5F7"), fromString);
+            Assert.Single(new HashSet<MacAddress> { fromString, fromBytes });
             Assert.Throws<InvalidMacAddressFormat>(() => new MacAddress("A1:B2:C3"));
             Assert.Throws<InvalidMacAddressFormat>(() => new MacAddress("A1:B2:C3:D4:E5:GG"));
             Assert.Throws<InvalidMacAddressFormat>(() => new MacAddress(new byte[5]));
@@ -54,6 +56,8 @@ namespace QuatelinMiddleware.Tests
             Assert.Equal(49.8f, Utils.ConvertLocalClosureValue(127));
             Assert.Equal(15, Utils.GetMessageID(new byte[] { 0, 15, 0, 0, 2 }));
             Assert.Equal(2, Utils.GetConfigParamID(new byte[] { 0, 15, 0, 0, 2 }));
+            // sample rate 2 pi and cut-off 1 Hz: each output is half the input plus half the previous output
+            Assert.Equal(new byte[] { 50, 75, 87 }, Enumerable.Range(0, 3).Select(i => Utils.LowPassFilter(100, 2 * Math.PI, 1)).ToArray());
         }
 
         [Fact]
@@ -127,11 +131,14 @@ namespace QuatelinMiddleware.Tests
             TouchDIVER copy = new TouchDIVER(HAND_SIDE.LEFT, DeviceID.Second);
             copy.updateFromString(bracelet.dataToString());
             Assert.Equal(bracelet.dataToString(), copy.dataToString());
+            byte[] thumbBytes = { 250, 126, 100, 125, 0, 125, 50, 255 };
+            Assert.Equal(thumbBytes, copy.getBytes().Skip(8).Take(8));
 
             TouchDIVER fromBin = new TouchDIVER(HAND_SIDE.LEFT, DeviceID.Second);
             fromBin.updateFromBin(bracelet.dataToBin());
             Assert.Equal(bracelet.dataToBin(), fromBin.dataToBin());
             Assert.Equal(9, fromBin.getDevice(ACTUATION_POINT.PALM).textureId);
+            Assert.Equal(thumbBytes, fromBin.getBytes().Skip(8).Take(8));
 
             bracelet.ResetActuation();
             Assert.Equal(new byte[] { 255, 255, 100, 125, 0, 125, 255, 255 }, bracelet.getBytes().Take(8));
@@ -148,7 +155,20 @@ namespace QuatelinMiddleware.Tests
             Assert.NotEqual(first, second);
             Assert.Equal(HAND_SIDE.LEFT, second.getHand("LeftHand").getFinger("MIDDLE").side);
             Assert.Null(first.getHand("Foot"));
-            Assert.Null(first.rightHand.getFinger("PALM"));
+            Assert.Same(first.rightHand.palm, first.rightHand.getFinger("PALM"));
+        }
+
+        [Fact]
+        public void DeviceStatusBitsAndStatusClonesAreTheirOwn()
+        {
+            ThimbleStatusResponse thimble = new ThimbleStatusResponse(new byte[] { 80, 0, 0b100 });
+            Assert.True(thimble.ButtonPushed);
+            Assert.False(thimble.TextureUploadSessionOn);
+
+            StatusDevices status = new StatusDevices();
+            StatusDevices copy = (StatusDevices)status.Clone();
+            status.firstDevice.batteryLevel = 50;
+            Assert.NotEqual(copy, status);
         }
     }
 }

@@ -92,6 +92,9 @@ namespace QUATELIN
                 return
                     item != null &&
                     this.id == item.id &&
+                    this.vx == item.vx &&
+                    this.vy == item.vy &&
+                    this.vz == item.vz &&
                     this.volume == item.volume;
             }
         }
@@ -133,7 +136,8 @@ namespace QUATELIN
                     item != null &&
                     thumb.Equals(item.thumb) &&
                     index.Equals(item.index) &&
-                    middle.Equals(item.middle);
+                    middle.Equals(item.middle) &&
+                    palm.Equals(item.palm);
             }
 
             public DebugFinger getFinger(ACTUATION_POINT ACTUATION_POINT)
@@ -150,6 +154,7 @@ namespace QUATELIN
                 if (finger.Equals("THUMB")) return thumb;
                 if (finger.Equals("INDEX")) return index;
                 if (finger.Equals("MIDDLE")) return middle;
+                if (finger.Equals("PALM")) return palm;
                 return null;
             }
         }

@@ -57,6 +57,11 @@ namespace QUATELIN
         {
             return other != null && this._address.SequenceEqual(other._address);
         }
+
+        public override int GetHashCode()
+        {
+            return ToString().GetHashCode();
+        }
     }
 
     public class InvalidMacAddressFormat : System.Exception

@@ -259,7 +259,7 @@ namespace QUATELIN
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                writer.WriteRawValue(((long)((DateTime)value - _epoch).TotalMilliseconds).ToString());
+                writer.WriteRawValue(((long)(((DateTime)value).ToUniversalTime() - _epoch).TotalMilliseconds).ToString());
             }
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue,

@@ -242,7 +242,7 @@ namespace QUATELIN
             
             BleConnected = secondStatusByte[0];
             TextureUploadSessionOn = secondStatusByte[1];
-            ButtonPushed = secondStatusByte[1];
+            ButtonPushed = secondStatusByte[2];
             EolSessionOn = secondStatusByte[3];
             EepromFound = secondStatusByte[4];
             TofCalibrationEnabled = secondStatusByte[5];

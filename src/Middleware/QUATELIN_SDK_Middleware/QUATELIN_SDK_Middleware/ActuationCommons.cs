@@ -259,7 +259,7 @@ namespace QUATELIN
                 lock (queueFirst)
                 {
                     // keep only last element
-                    queueFirst.AddLast(actBytesToSendFirst);
+                    queueFirst.AddLast((byte[])actBytesToSendFirst.Clone());
                     while (queueFirst.Count > 1)
                         queueFirst.RemoveFirst();
                 }
@@ -275,7 +275,7 @@ namespace QUATELIN
                 lock (queueSecond)
                 {
                     // keep only last element
-                    queueSecond.AddLast(actBytesToSendSecond);
+                    queueSecond.AddLast((byte[])actBytesToSendSecond.Clone());
                     while (queueSecond.Count > 1)
                         queueSecond.RemoveFirst();
                 }

@@ -344,9 +344,9 @@ namespace QUATELIN
             }
             else if (parsedMessage is RawDataOffMessage)
             {
+                rawData2Client = false;
                 if (Status._statusDevices.GetNumberDeviceConnected() < 1)
                     return;
-                rawData2Client = false;
             }
             else if (parsedMessage is GetMiddlewareStatusMessage)
             {
@@ -394,6 +394,7 @@ namespace QUATELIN
                     ActuationCommons.firstTouchDIVER.CurrentStatus = CURRENT_STATUS.CONNECTING;
                     DeviceStatusInfoFromMiddleware deviceInfoStatusConnecting = new DeviceStatusInfoFromMiddleware(QUATELIN.DeviceID.First, CURRENT_STATUS.CONNECTING);
                     QUATELIN.Status.RaiseStatusEvent(deviceInfoStatusConnecting);
+                    TimeoutOnConnection.Stop();
                     TimeoutOnConnection.Start();
                 }
             }
@@ -410,6 +411,7 @@ namespace QUATELIN
                     ActuationCommons.secondTouchDIVER.CurrentStatus = CURRENT_STATUS.CONNECTING;
                     DeviceStatusInfoFromMiddleware deviceInfoStatusConnecting = new DeviceStatusInfoFromMiddleware(QUATELIN.DeviceID.Second, CURRENT_STATUS.CONNECTING);
                     QUATELIN.Status.RaiseStatusEvent(deviceInfoStatusConnecting);
+                    TimeoutOnConnection.Stop();
                     TimeoutOnConnection.Start();
                 }
             }
@@ -475,7 +477,7 @@ namespace QUATELIN
                 QUATELIN.Status.DisconnectDevice(0);
                 QUATELIN.Status.RaiseStatusEvent(deviceInfoStatusError);
             }
-            else if (ActuationCommons.secondTouchDIVER.CurrentStatus == CURRENT_STATUS.CONNECTING)
+            if (ActuationCommons.secondTouchDIVER.CurrentStatus == CURRENT_STATUS.CONNECTING)
             {
                 Communication.DeviceStatusInfoFromMiddleware deviceInfoStatusError = new Communication.DeviceStatusInfoFromMiddleware(DeviceID.Second, CURRENT_STATUS.DISCONNECTED);
                 QUATELIN.Status.DisconnectDevice(1);

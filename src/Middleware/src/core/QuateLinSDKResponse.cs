@@ -28,7 +28,7 @@ namespace QUATELIN
             QuatelinSdkProtocol protocol = new QuatelinSdkProtocol();
 
             // Pack ID is in second byte.
-            var packId = protocol.ReadPackIdFromByte(packResponse[(int)BytesIndexPositions.PACK_ID]);
+            var packId = packResponse.Length > (int)BytesIndexPositions.PACK_ID ? protocol.ReadPackIdFromByte(packResponse[(int)BytesIndexPositions.PACK_ID]) : (byte)0;
 
             Initialize(packResponse, packId);
         }

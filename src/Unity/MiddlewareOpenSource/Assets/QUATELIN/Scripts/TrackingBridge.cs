@@ -451,7 +451,7 @@ namespace QUATELIN
                 }
 
                 //initial status check warn subscribed client if the calibration gone wrong
-                if (!(TrackingCommons.lastCalibrationStatus_dx.Equals(
+                if (!((args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx).Equals(
                    _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS)) &&
                     currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
                     && currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1)
@@ -460,7 +460,7 @@ namespace QUATELIN
                     TrackingCommons.lastCalibrationGoneWrong = true;
                     TrackingCommons.firstSession = true;
                 }
-                else if (!(TrackingCommons.lastCalibrationStatus_dx.Equals(
+                else if (!((args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx).Equals(
                    _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS))
                    && currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
                    && !currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1))
@@ -481,7 +481,10 @@ namespace QUATELIN
                 }
 
 
-                TrackingCommons.lastCalibrationStatus_dx = _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
+                if (args.handSide == HAND_SIDE.RIGHT)
+                    TrackingCommons.lastCalibrationStatus_dx = _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
+                else
+                    TrackingCommons.lastCalibrationStatus_sx = _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
 
                 lock (bufferRightHand)
                 {

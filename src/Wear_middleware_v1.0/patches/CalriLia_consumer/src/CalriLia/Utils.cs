@@ -251,6 +251,9 @@ namespace QUATELIN
 
         // https://forum.arduino.cc/t/low-pass-filter-code/51476
 
+        // previous output of LowPassFilter
+        private static double lowPassFilterData = 0.0;
+
         public static byte LowPassFilter(byte inputData, double sampleRate, double cutoffFreq)
         {
             double dt = (1.0 / (2.0 * Math.PI * cutoffFreq));
@@ -259,8 +262,9 @@ namespace QUATELIN
 
             double inputDatadb = 0.0;
             inputDatadb = inputData;
-            double data = 0.0;
+            double data = lowPassFilterData;
             data = filterConst * inputDatadb + (1.0 - filterConst) * data;
+            lowPassFilterData = data;
 
             return (byte)data;
         }
@@ -493,14 +497,14 @@ namespace QUATELIN
                 {
                     if (!item.Value.Success)
                     {
+                        if (count > 1)
+                        {
+                            stringBuilder.AppendLine("and others...");
+                            break;
+                        }
+
                         stringBuilder.AppendLine(item.Value.Name);
                         count++;
-                    }
-
-                    if (count > 1)
-                    {
-                        stringBuilder.AppendLine("and others...");
-                        break;
                     }
                 }
 
