@@ -451,7 +451,8 @@ namespace QUATELIN
                 }
 
                 //initial status check warn subscribed client if the calibration gone wrong
-                if (!((args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx).Equals(
+                byte lastCalibrationStatus = args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx;
+                if (!(lastCalibrationStatus.Equals(
                    _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS)) &&
                     currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
                     && currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1)
@@ -460,7 +461,7 @@ namespace QUATELIN
                     TrackingCommons.lastCalibrationGoneWrong = true;
                     TrackingCommons.firstSession = true;
                 }
-                else if (!((args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx).Equals(
+                else if (!(lastCalibrationStatus.Equals(
                    _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS))
                    && currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
                    && !currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1))
