@@ -209,11 +209,11 @@ namespace QUATELIN
             return firstTouchDIVER;
         }
 
-        public static void SendBytesActToDevice(string hand_Side)
+        public static void SendBytesActToDevice(string handSide)
         {
             if (firstTouchDIVER.isConnected && TrackingCommons.remote_algo_activated)
             {
-                if (hand_Side == firstTouchDIVER.handSide.ToString())//is right
+                if (handSide == firstTouchDIVER.handSide.ToString())//is right
                 {
                     if (firstTouchDIVER.handSide == HAND_SIDE.RIGHT)
                     {
@@ -227,7 +227,7 @@ namespace QUATELIN
             }
             if (secondTouchDIVER.isConnected && TrackingCommons.remote_algo_activated)
             {
-                if (hand_Side == secondTouchDIVER.handSide.ToString())//is right
+                if (handSide == secondTouchDIVER.handSide.ToString())//is right
                 {
                     if (secondTouchDIVER.handSide == HAND_SIDE.LEFT)
                     {
@@ -241,7 +241,7 @@ namespace QUATELIN
             }
         }
 
-        public static void ComposeActuationDataPack(TouchDIVER bracelet, bool isFirstDevice)
+        public static void ComposeActuationDataPack(TouchDIVER bracelet, bool isRightHand)
         {
             int nb = bracelet.getNB();
 
@@ -249,7 +249,7 @@ namespace QUATELIN
             int k = (int)bracelet.DeviceID;
             if (k < 0 || k > 1) return;
 
-            if (isFirstDevice)
+            if (isRightHand)
             {
                 for (int i = 0; i < nb; i++)
                 {

@@ -140,12 +140,12 @@ namespace QUATELIN
                     palm.Equals(item.palm);
             }
 
-            public DebugFinger getFinger(ACTUATION_POINT ACTUATION_POINT)
+            public DebugFinger getFinger(ACTUATION_POINT actuationPoint)
             {
-                if (ACTUATION_POINT == ACTUATION_POINT.THUMB) return thumb;
-                if (ACTUATION_POINT == ACTUATION_POINT.INDEX) return index;
-                if (ACTUATION_POINT == ACTUATION_POINT.MIDDLE) return middle;
-                if (ACTUATION_POINT == ACTUATION_POINT.PALM) return palm;
+                if (actuationPoint == ACTUATION_POINT.THUMB) return thumb;
+                if (actuationPoint == ACTUATION_POINT.INDEX) return index;
+                if (actuationPoint == ACTUATION_POINT.MIDDLE) return middle;
+                if (actuationPoint == ACTUATION_POINT.PALM) return palm;
                 return null;
             }
 

@@ -200,11 +200,11 @@ namespace QUATELIN
             }
         }
 
-        public void GetFingerTrackingOutputs(HAND_SIDE hAND_SIDE)
+        public void GetFingerTrackingOutputs(HAND_SIDE handSide)
         {
             TrackingCommons.ExternalFingerTrackingOutputs data = new TrackingCommons.ExternalFingerTrackingOutputs();
 
-            if (hAND_SIDE == HAND_SIDE.RIGHT)
+            if (handSide == HAND_SIDE.RIGHT)
             {
                 getFingerTrackingOutputs_Right(ref data);
             }
@@ -213,7 +213,7 @@ namespace QUATELIN
                 getFingerTrackingOutputs_Left(ref data);
             }
 
-            OutputsReadyFingerTrackingEventArgs args = new OutputsReadyFingerTrackingEventArgs(data, hAND_SIDE);
+            OutputsReadyFingerTrackingEventArgs args = new OutputsReadyFingerTrackingEventArgs(data, handSide);
 
             FingerTrackingOutputsReady?.Invoke(args);
         }
@@ -316,10 +316,10 @@ namespace QUATELIN
             public TrackingCommons.ExternalFingerTrackingOutputs Data { get; private set;}
             public HAND_SIDE handSide { get; private set; }
 
-            public OutputsReadyFingerTrackingEventArgs(TrackingCommons.ExternalFingerTrackingOutputs data, HAND_SIDE hAND)
+            public OutputsReadyFingerTrackingEventArgs(TrackingCommons.ExternalFingerTrackingOutputs data, HAND_SIDE handSide)
             {
                 this.Data = data;
-                this.handSide = hAND;
+                this.handSide = handSide;
             }
 
         }

@@ -413,14 +413,14 @@ namespace QUATELIN
                 //right and left hand closures once ready
                 //we need to keep the buffer sent to SDK consist for each time of 2 pack with last calculated 
 
-                TrackingCommons.TrackingOutputPayload _currentPayload_tmp = new TrackingCommons.TrackingOutputPayload
+                TrackingCommons.TrackingOutputPayload currentPayload = new TrackingCommons.TrackingOutputPayload
                 {
                     FingerTrackingOutputs = args.Data,
                     HandSide = args.handSide
                 };
 
                 TrackingCommons.ExternalMappingOutputs currentOutputData =
-                    _currentPayload_tmp.FingerTrackingOutputs;
+                    currentPayload.FingerTrackingOutputs;
 
                 if (currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2))
                 {
@@ -437,23 +437,23 @@ namespace QUATELIN
                 if (args.handSide == HAND_SIDE.RIGHT)
                 {
                     ManageClientCalibrationMessage(HAND_SIDE.RIGHT,
-                        _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS,
-                    _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_WRONG,
-                    _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.RESET_TOF_COUNT);
+                        currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS,
+                    currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_WRONG,
+                    currentPayload.FingerTrackingOutputs.outputbus_b.RESET_TOF_COUNT);
 
                 }
                 else
                 {
                     ManageClientCalibrationMessage(HAND_SIDE.LEFT,
-                        _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS,
-                        _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_WRONG,
-                        _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.RESET_TOF_COUNT);
+                        currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS,
+                        currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_WRONG,
+                        currentPayload.FingerTrackingOutputs.outputbus_b.RESET_TOF_COUNT);
                 }
 
                 //initial status check warn subscribed client if the calibration gone wrong
                 byte lastCalibrationStatus = args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx;
                 if (!(lastCalibrationStatus.Equals(
-                   _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS)) &&
+                   currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS)) &&
                     currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
                     && currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1)
                    )
@@ -462,7 +462,7 @@ namespace QUATELIN
                     TrackingCommons.firstSession = true;
                 }
                 else if (!(lastCalibrationStatus.Equals(
-                   _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS))
+                   currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS))
                    && currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
                    && !currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1))
                 {
@@ -483,9 +483,9 @@ namespace QUATELIN
 
 
                 if (args.handSide == HAND_SIDE.RIGHT)
-                    TrackingCommons.lastCalibrationStatus_dx = _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
+                    TrackingCommons.lastCalibrationStatus_dx = currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
                 else
-                    TrackingCommons.lastCalibrationStatus_sx = _currentPayload_tmp.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
+                    TrackingCommons.lastCalibrationStatus_sx = currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS;
 
                 lock (bufferRightHand)
                 {
@@ -498,12 +498,12 @@ namespace QUATELIN
                                 if (_newDataRight)
                                 {
                                     bufferRightHand.Clear();
-                                    bufferRightHand.Enqueue(_currentPayload_tmp);
+                                    bufferRightHand.Enqueue(currentPayload);
                                     _newDataRight = false;
                                 }
                                 else
                                 {
-                                    bufferRightHand.Enqueue(_currentPayload_tmp);
+                                    bufferRightHand.Enqueue(currentPayload);
                                 }
                             }
                             else if (args.handSide == HAND_SIDE.LEFT)
@@ -511,12 +511,12 @@ namespace QUATELIN
                                 if (_newDataLeft)
                                 {
                                     bufferLeftHand.Clear();
-                                    bufferLeftHand.Enqueue(_currentPayload_tmp);
+                                    bufferLeftHand.Enqueue(currentPayload);
                                     _newDataLeft = false;
                                 }
                                 else
                                 {
-                                    bufferLeftHand.Enqueue(_currentPayload_tmp);
+                                    bufferLeftHand.Enqueue(currentPayload);
                                 }
                             }
                         }
