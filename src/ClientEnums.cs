@@ -172,7 +172,7 @@ namespace QUATELIN
         ACT_AND_TRACK_DATA = 15
     }
 
-    public enum RequestPackIdDonlge : byte
+    public enum RequestPackIdDongle : byte
     {
         FW_REV = 0,
         BLE_SCAN_ENABLE = 1,
@@ -192,7 +192,7 @@ namespace QUATELIN
         GetConfigParam = 2,
         SetConfigParam = 3,
         EnableRunning = 14,
-        S_T = 15,
+        Tracking = 15,
         ActuationRequest = 16
     }
 

@@ -57,7 +57,7 @@ namespace QUATELIN
             switch (Utils.GetMessageID(dataBytes))
             {
                 // Tracking message
-                case (byte)MESSAGE.S_T:
+                case (byte)MESSAGE.Tracking:
                     QuatelinLogger.Log(LogLevel.DEBUG, PackTag.RES, Utils.logHexPack(dataBytes), (DeviceID)deviceID, PackDescription.TrackingPack);
                     ManageTrackingMessage(dataBytes, deviceID);
                     break;

@@ -29,7 +29,7 @@ namespace QUATELIN
         }
         public static ReflectionData GetFrom(Type messageType)
         {
-            string id = messageType.GetCustomAttribute<CalriLiaMessageIDAttribute>().ID;
+            string id = messageType.GetCustomAttribute<QuateLinMessageIDAttribute>().ID;
             if (!_cache.TryGetValue(id, out var data))
             {
                 data = new ReflectionData(id, messageType);
@@ -44,7 +44,7 @@ namespace QUATELIN
             {
                 var messageType =
                     typeof(ReflectionData).Assembly.GetTypes()
-                        .Select(type => (type: type, id: type.GetCustomAttribute<CalriLiaMessageIDAttribute>()))
+                        .Select(type => (type: type, id: type.GetCustomAttribute<QuateLinMessageIDAttribute>()))
                         .Where(pair => pair.id != null && pair.id.ID == messageID)
                         .FirstOrDefault().type ?? throw new MessageTypeNotFound();
                 data = new ReflectionData(messageID, messageType);
@@ -53,10 +53,10 @@ namespace QUATELIN
             return data;
         }
     }
-    internal class CalriLiaMessageIDAttribute : Attribute
+    internal class QuateLinMessageIDAttribute : Attribute
     {
         public string ID;
-        public CalriLiaMessageIDAttribute(string id) => ID = id;
+        public QuateLinMessageIDAttribute(string id) => ID = id;
     }
 
     internal class MessageTypeNotFound : Exception { }

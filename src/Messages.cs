@@ -16,15 +16,15 @@ namespace QUATELIN
             public DateTime Timestamp { get; set; } = DateTime.Now;
         }
 
-        [CalriLiaMessageID("RAW_DATA_ON")]
+        [QuateLinMessageID("RAW_DATA_ON")]
         public class RawDataOnMessage : QuateLinJsonMessage
         { }
 
-        [CalriLiaMessageID("RAW_DATA_OFF")]
+        [QuateLinMessageID("RAW_DATA_OFF")]
         public class RawDataOffMessage : QuateLinJsonMessage
         { }
 
-        [CalriLiaMessageID("RAW_DATA")]
+        [QuateLinMessageID("RAW_DATA")]
         public class RawDataMessage : QuateLinJsonMessage
         {
             [JsonConverter(typeof(StringEnumConverter))]
@@ -36,11 +36,11 @@ namespace QUATELIN
             public SensorsData Palm { get; set; }
         }
 
-        [CalriLiaMessageID("MW_GET_STATUS")]
+        [QuateLinMessageID("MW_GET_STATUS")]
         public class GetMiddlewareStatusMessage : QuateLinJsonMessage
         { }
 
-        [CalriLiaMessageID("MW_STATUS")]
+        [QuateLinMessageID("MW_STATUS")]
         public class MiddlewareStatusMessage : QuateLinJsonMessage
         {
             [JsonConverter(typeof(StringEnumConverter))]
@@ -128,11 +128,11 @@ namespace QUATELIN
             }
         }
 
-        [CalriLiaMessageID("DEVICES_GET_STATUS")]
+        [QuateLinMessageID("DEVICES_GET_STATUS")]
         public class GetDevicesStatusMessage : QuateLinJsonMessage
         { }
 
-        [CalriLiaMessageID("DEVICES_STATUS")]
+        [QuateLinMessageID("DEVICES_STATUS")]
         public class DevicesStatusMessage : QuateLinJsonMessage
         {
             public List<DeviceStatus> Devices { get; set; } = new List<DeviceStatus>();

@@ -43,7 +43,7 @@ namespace QUATELIN
 
         public byte ReadPackIdFromByte(byte b)
         {
-            string aString = Utils.hextToString(new byte[] { b });
+            string aString = Utils.hexToString(new byte[] { b });
             string convertedByte = Convert.ToString(Convert.ToInt32(aString, 16), 2).PadLeft(8, '0');
             char[] charArray = convertedByte.ToCharArray();
             char[] subArray = new char[5];
@@ -98,27 +98,27 @@ namespace QUATELIN
                 tempName.CopyTo(deviceNameBytes, 1);
             }
             deviceNameBytes[0] = Convert.ToByte(flagEnable ? 1 : 0);
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDonlge.BLE_SCAN_ENABLE, deviceNameBytes);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_SCAN_ENABLE, deviceNameBytes);
         }
 
         public byte[] RequestGetBleScanList()
         {
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDonlge.BLE_GET_SCAN_LIST);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_GET_SCAN_LIST);
         }
 
         public byte[] RequestGetConnectedDevice()
         {
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDonlge.BLE_GET_CONNECTED_DEVICES);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_GET_CONNECTED_DEVICES);
         }
 
         public byte[] RequestSelectDeviceToConnect(byte[] devicesMacddress)
         {
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDonlge.BLE_CONNECT_DEVICE, devicesMacddress);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_CONNECT_DEVICE, devicesMacddress);
         }
 
         public byte[] RequestGetFirmwareRev()
         {
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDonlge.FW_REV);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.FW_REV);
         }
 
         public byte[] RequestReleaseDevice(byte releaseParam, byte[] deviceAddress = null)
@@ -130,7 +130,7 @@ namespace QUATELIN
                 deviceAddress.CopyTo(payload, 1);
             }
             payload[0] = releaseParam;
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDonlge.BLE_RELEASE_DEVICE, payload);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_RELEASE_DEVICE, payload);
         }
 
         public byte[] RequestGetDeviceStatus()

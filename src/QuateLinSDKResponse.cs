@@ -38,7 +38,7 @@ namespace QUATELIN
 
             if (packResponse.Length < HEADER_SIZE)
             {
-                InteralError = true;
+                InternalError = true;
                 return;
             }
 
@@ -84,7 +84,7 @@ namespace QUATELIN
             }
             catch (Exception)
             {
-                InteralError = true;
+                InternalError = true;
             }
 
         }
@@ -120,7 +120,7 @@ namespace QUATELIN
             }
         }
 
-        public bool InteralError { get; set; }
+        public bool InternalError { get; set; }
 
         public byte RawRequestPackId
         {
@@ -191,10 +191,10 @@ namespace QUATELIN
 
             if (InvalidChecksum || InvalidPackIdIntegrity || InvalidPayloadSize || StatusCode != STATUS_CODE.NO_ERROR)
             {
-                InteralError = true;
+                InternalError = true;
             }
             else
-                InteralError = false;
+                InternalError = false;
         }
     }
 }

@@ -280,7 +280,7 @@ namespace QUATELIN {
     public void ManageSetImuSampleRateResponse(byte[] dataPack, int deviceID) {
       QuateLinSDKResponse response = quatelinSdkProtocol.ProcessResponseDataProtocol(dataPack, 3);
 
-      if (response.InteralError) {
+      if (response.InternalError) {
         QuatelinLogger.Log(
           logLevel: LogLevel.ERROR,
           packTag: PackTag.RES,
@@ -332,7 +332,7 @@ namespace QUATELIN {
         packDescription: PackDescription.GetDeviceStatus);
     }
 
-    public static void ManageEnableRunningResponse(byte[] dataPack, int device_ID) {
+    public static void ManageEnableRunningResponse(byte[] dataPack, int deviceID) {
       if (PendingEnableRunningON)
       {
         // get response
@@ -341,9 +341,9 @@ namespace QUATELIN {
         STATUS_CODE new_code = response.StatusCode;
 
 
-        if (response.InteralError)
+        if (response.InternalError)
           Debug.Log("EnableRunning" + response);
-        if (response.InteralError && new_code == STATUS_CODE.NO_ERROR)
+        if (response.InternalError && new_code == STATUS_CODE.NO_ERROR)
           new_code = STATUS_CODE.INTERNAL_ERROR;
         if (new_code != STATUS_CODE.NO_ERROR)
         {
@@ -351,9 +351,9 @@ namespace QUATELIN {
             logLevel: LogLevel.ERROR,
             packTag: PackTag.RES,
             content: new_code.ToString(),
-            deviceID: (DeviceID)device_ID
+            deviceID: (DeviceID)deviceID
           );
-          DisconnectDevice((int)device_ID);
+          DisconnectDevice((int)deviceID);
         }
         else
         {
@@ -369,10 +369,10 @@ namespace QUATELIN {
           _statusDevices.UpdateStatusDevices(ActuationCommons.firstTouchDIVER, ActuationCommons.secondTouchDIVER);
           NotifyStatus();
 
-          Communication.DeviceStatusInfoFromMiddleware stat = new Communication.DeviceStatusInfoFromMiddleware((DeviceID)device_ID, CURRENT_STATUS.CONNECTED);
+          Communication.DeviceStatusInfoFromMiddleware stat = new Communication.DeviceStatusInfoFromMiddleware((DeviceID)deviceID, CURRENT_STATUS.CONNECTED);
           RaiseStatusEvent(stat);
 
-          if (device_ID == 0)
+          if (deviceID == 0)
             ActuationCommons.firstTouchDIVER.CurrentStatus = CURRENT_STATUS.CONNECTED;
           else
             ActuationCommons.secondTouchDIVER.CurrentStatus = CURRENT_STATUS.CONNECTED;

@@ -101,7 +101,7 @@ namespace QUATELIN
             }
 
             if (hasError)
-                QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, Utils.hextToString(new byte[] { dialogMaskByte }), (DeviceID)deviceId, PackDescription.None);
+                QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, Utils.hexToString(new byte[] { dialogMaskByte }), (DeviceID)deviceId, PackDescription.None);
 
             return hasError;
         }
@@ -118,7 +118,7 @@ namespace QUATELIN
                 Status.SetStatusCode(StatusCode.CONSECUTIVE_TRACKING_ERRORS);
                 Status.NotifyStatus(false);
 
-                string maskString = Utils.hextToString(new byte[] { sensorDialogMask });
+                string maskString = Utils.hexToString(new byte[] { sensorDialogMask });
                 string packString = Utils.logHexPack(dataPack);
                 string logMessage = "10 Consecutive errors! Device disconnected! (" + maskString + ") : " + packString;
                 QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, logMessage, (DeviceID)deviceID, PackDescription.None);

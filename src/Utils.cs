@@ -20,7 +20,7 @@ namespace QUATELIN
         }
 
 
-        public static string hextToString(byte[] bytes)
+        public static string hexToString(byte[] bytes)
         {
             return BitConverter.ToString(bytes).Replace("-", string.Empty).ToLower();
         }
@@ -47,7 +47,7 @@ namespace QUATELIN
                 if (macAddress.Length > 0)
                     macAddress.Append(":");
 
-                macAddress.Append(hextToString(new byte[] { value }));
+                macAddress.Append(hexToString(new byte[] { value }));
             }
             return macAddress.ToString();
 
@@ -66,7 +66,7 @@ namespace QUATELIN
         public static bool[] GetBitArray(byte b)
         {
 
-            string hex = hextToString(new byte[] { b });
+            string hex = hexToString(new byte[] { b });
             string binary = Convert.ToString(Convert.ToInt32(hex, 16), 2).PadLeft(8, '0');
 
             char[] binaryArray = binary.ToCharArray();

@@ -94,7 +94,7 @@ namespace QUATELIN.StandIns
                         actuation = payload;
                         Note("actuation " + Utils.logHexPack(actuation));
                     }
-                    Answer(MESSAGE.S_T, TrackingPayload());
+                    Answer(MESSAGE.Tracking, TrackingPayload());
                     break;
             }
         }

@@ -77,7 +77,7 @@ namespace QuatelinMiddleware.Tests
         {
             QuateLinSDKResponse response = protocol.ProcessResponseDataProtocol(Response(3, 15, 50), 3);
 
-            Assert.False(response.InteralError);
+            Assert.False(response.InternalError);
             Assert.Equal(STATUS_CODE.NO_ERROR, response.StatusCode);
             Assert.Equal(PREAMBLE.DEVICE, response.Preamble);
             Assert.Equal(new byte[] { 15, 50 }, response.DataPack);
@@ -90,21 +90,21 @@ namespace QuatelinMiddleware.Tests
             byte[] badChecksum = Response(3, 15);
             badChecksum[badChecksum.Length - 1] ^= 1;
             QuateLinSDKResponse checksum = protocol.ProcessResponseDataProtocol(badChecksum, 3);
-            Assert.True(checksum.InvalidChecksum && checksum.InteralError);
+            Assert.True(checksum.InvalidChecksum && checksum.InternalError);
 
             QuateLinSDKResponse otherPack = protocol.ProcessResponseDataProtocol(Response(2, 15), 3);
-            Assert.True(otherPack.InvalidPackIdIntegrity && otherPack.InteralError);
+            Assert.True(otherPack.InvalidPackIdIntegrity && otherPack.InternalError);
 
             byte[] shortPack = Response(3, 15, 50);
             shortPack[2] = 5;
             QuateLinSDKResponse size = protocol.ProcessResponseDataProtocol(shortPack, 3);
-            Assert.True(size.InvalidPayloadSize && size.InteralError);
+            Assert.True(size.InvalidPayloadSize && size.InternalError);
 
             QuateLinSDKResponse status = protocol.ProcessResponseDataProtocol(Response(4 << 5 | 14), 14);
             Assert.Equal(STATUS_CODE.REQUEST_INVALID_STATE, status.StatusCode);
-            Assert.True(status.InteralError);
+            Assert.True(status.InternalError);
 
-            Assert.True(protocol.ProcessResponseDataProtocol(new byte[] { 0, 3 }, 3).InteralError);
+            Assert.True(protocol.ProcessResponseDataProtocol(new byte[] { 0, 3 }, 3).InternalError);
         }
 
         [Fact]

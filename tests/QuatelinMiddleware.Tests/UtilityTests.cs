@@ -49,7 +49,7 @@ namespace QuatelinMiddleware.Tests
             Assert.Equal(3, Utils.GetDecimalFromBit(1, 1));
             Assert.Equal(2, Utils.GetDecimalFromBit(1, 0));
             Assert.Equal(new byte[] { 0x0A, 0xFF }, Utils.StringToByteArray("0aff"));
-            Assert.Equal("0aff", Utils.hextToString(new byte[] { 0x0A, 0xFF }));
+            Assert.Equal("0aff", Utils.hexToString(new byte[] { 0x0A, 0xFF }));
             Assert.Equal("0A  FF  ", Utils.logHexPack(new byte[] { 0x0A, 0xFF }));
             Assert.Equal(1.5f, Utils.ParseFloat("1,5", 0f));
             Assert.Equal(9f, Utils.ParseFloat("x", 9f));
