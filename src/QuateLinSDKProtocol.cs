@@ -281,7 +281,7 @@ namespace QUATELIN
         public byte[] RequestConfigParams(ConfigParam param)
         {
             byte[] payload = new byte[] { (byte)param };
-            return Request((byte)PREAMBLE.DEVICE, (byte)2, payload);
+            return Request((byte)PREAMBLE.DEVICE, (byte)RequestPackIdDevice.CONFIG_PARAM, payload);
         }
 
         public byte[] SerialNumberParam(string serial)

@@ -278,7 +278,7 @@ namespace QUATELIN {
     }
 
     public void ManageSetImuSampleRateResponse(byte[] dataPack, int deviceID) {
-      QuateLinSDKResponse response = quatelinSdkProtocol.ProcessResponseDataProtocol(dataPack, 3);
+      QuateLinSDKResponse response = quatelinSdkProtocol.ProcessResponseDataProtocol(dataPack, (byte)RequestPackIdDevice.SET_PARAM_VALUE);
 
       if (response.InternalError) {
         QuatelinLogger.Log(
@@ -336,7 +336,7 @@ namespace QUATELIN {
       if (PendingEnableRunningON)
       {
         // get response
-        QuateLinSDKResponse response = quatelinSdkProtocol.ProcessResponseDataProtocol(dataPack, 14);
+        QuateLinSDKResponse response = quatelinSdkProtocol.ProcessResponseDataProtocol(dataPack, (byte)RequestPackIdDevice.ENABLE_RUNNING);
 
         STATUS_CODE new_code = response.StatusCode;
 

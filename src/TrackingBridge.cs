@@ -172,7 +172,7 @@ namespace QUATELIN
             }
 
             //check if the pack is about tracking and NOT about device status
-            if (externalFingerTrackingInputs[1] == 15)
+            if (externalFingerTrackingInputs[1] == (byte)MESSAGE.Tracking)
             {
                 if (deviceID == 0)
                 {
@@ -362,10 +362,10 @@ namespace QUATELIN
                     input.inputsbus_b.ID_Hand = 1;
                     input.inputsbus_b.PERCENTAGE_CLOSURES = Tracking._PERCENTAGE_CLOSURES_SX;
                 }
-                input.inputsbus_b.Beta_Wrist = 0.03f;
-                input.inputsbus_b.Beta_Thumb = 0.03f;
-                input.inputsbus_b.Beta_Index = 0.03f;
-                input.inputsbus_b.Beta_Middle = 0.03f;
+                input.inputsbus_b.Beta_Wrist = TrackingCommons.MadgwickBeta;
+                input.inputsbus_b.Beta_Thumb = TrackingCommons.MadgwickBeta;
+                input.inputsbus_b.Beta_Index = TrackingCommons.MadgwickBeta;
+                input.inputsbus_b.Beta_Middle = TrackingCommons.MadgwickBeta;
 
 
                 if (Id == 0)
@@ -422,7 +422,7 @@ namespace QUATELIN
                 TrackingCommons.ExternalMappingOutputs currentOutputData =
                     currentPayload.FingerTrackingOutputs;
 
-                if (currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2))
+                if (currentOutputData.outputbus_b.CALIBRATION_STATUS == QuatelinSdkConstants.Calibration.STATE_RUN)
                 {
                     TrackingCommons.StopReceivingStopCalibration_dx = true;
                     TrackingCommons.StopReceivingStopCalibration_sx = true;
@@ -454,7 +454,7 @@ namespace QUATELIN
                 byte lastCalibrationStatus = args.handSide == HAND_SIDE.RIGHT ? TrackingCommons.lastCalibrationStatus_dx : TrackingCommons.lastCalibrationStatus_sx;
                 if (!(lastCalibrationStatus.Equals(
                    currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS)) &&
-                    currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
+                    currentOutputData.outputbus_b.CALIBRATION_STATUS == QuatelinSdkConstants.Calibration.STATE_RUN
                     && currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1)
                    )
                 {
@@ -463,7 +463,7 @@ namespace QUATELIN
                 }
                 else if (!(lastCalibrationStatus.Equals(
                    currentPayload.FingerTrackingOutputs.outputbus_b.CALIBRATION_STATUS))
-                   && currentOutputData.outputbus_b.CALIBRATION_STATUS.Equals((Byte)2)
+                   && currentOutputData.outputbus_b.CALIBRATION_STATUS == QuatelinSdkConstants.Calibration.STATE_RUN
                    && !currentOutputData.outputbus_b.CALIBRATION_WRONG.Equals((Byte)1))
                 {
                     TrackingCommons.lastCalibrationGoneWrong = false;

@@ -238,7 +238,7 @@ namespace QUATELIN
 
         public static byte GetMessageID(byte[] pack)
         {
-            return pack[1];
+            return pack[(int)BytesIndexPositions.PACK_ID];
         }
 
         public static byte GetConfigParamID(byte[] pack)
