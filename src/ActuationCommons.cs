@@ -45,8 +45,6 @@ namespace QUATELIN
 
                     if (touchDIVER.DeviceID == DeviceID.Unknown) return;
 
-                    bool parse = Enum.TryParse(handSide, out HAND_SIDE hand);
-
                     if (actuationPoint != "")
                     {
                         touchDIVER.getDevice(ap).force = force;
@@ -78,7 +76,6 @@ namespace QUATELIN
             {
                 float deg = Utils.ParseFloat(temperature, 255);
 
-                bool left = handSide.Equals(HAND_SIDE.LEFT.ToString());
                 ACTUATION_POINT ap = apFromStr(actuationPoint);
                 TouchDIVER touchDIVER = GetBraceletByHand(handSide);
 
@@ -118,7 +115,6 @@ namespace QUATELIN
                 coordZ = coordZ <= 0.5f ? coordZ : 0.5f;//clamping in 0 --- 0.5
 
                 float[] speed = { Utils.ParseFloat(vx, 255), Utils.ParseFloat(vy, 255), coordZ };// XYZ speed ( x, y, 0.5 > z > 0 ), value must be divided by 10 on the server side ( 0 < VALUE < 50 )
-                bool left = handSide.Equals(HAND_SIDE.LEFT.ToString());
                 ACTUATION_POINT ap = apFromStr(actuationPoint);
                 TouchDIVER touchDIVER = GetBraceletByHand(handSide);
 

@@ -139,8 +139,7 @@ namespace QUATELIN
 
         public void SendMessageFromUIToMiddleware(string message)
         {
-            string cmd = message;
-            switch (cmd)
+            switch (message)
             {
                 case "StartCalibration":
                     StartTracking();
@@ -156,9 +155,7 @@ namespace QUATELIN
 
         private void OnTrackingReceivedFromSDK(TrackingCommons.TrackingInputPayload trackingPayload)
         {
-            byte[] tracking = trackingPayload.FingerTrackingInputs;
-            int device_ID = trackingPayload.DeviceID;
-            TrackingMessageReceivedFromSDK?.Invoke(tracking, device_ID);
+            TrackingMessageReceivedFromSDK?.Invoke(trackingPayload.FingerTrackingInputs, trackingPayload.DeviceID);
         }
 
         private void ManageTrackingMessage(byte[] dataPack, int device_ID)

@@ -95,7 +95,7 @@ namespace QUATELIN
             {
                 _temperature = value;
                 if (_temperature != 255) bytes[6] = Utils.convert(_temperature, _min_temperature, _max_temperature);
-                else bytes[6] = Convert.ToByte(255);
+                else bytes[6] = 255;
             }
             get
             {

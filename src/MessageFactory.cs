@@ -81,7 +81,7 @@ namespace QUATELIN
                 // Class with attribute "Tag" with custom parameters moved into its parameters list
                 return messageTemplate.Data.ToObject(refData.Type) as IQuateLinMessage;
             }
-            catch (MessageTypeNotFound e)
+            catch (MessageTypeNotFound)
             {
                 return null;
             }

@@ -126,13 +126,11 @@ namespace QUATELIN
         
         static string SerializeCsvMessage(ReflectionData reflectionData, Messages.IQuateLinMessage message)
         {
-            var result = "";
             var fieldValues = reflectionData.Fields.Select(field => field.GetValue(message));
             
             // prepend Message ID
             var serialized = fieldValues.Select(Serialize).Where(s => s != null).Prepend(reflectionData.Id);
-            result = string.Join(separator.ToString(), serialized);
-            return result;
+            return string.Join(separator.ToString(), serialized);
         }
 
         static string Serialize(object data)

@@ -13,9 +13,7 @@ namespace QUATELIN
         {
             byte[] bytes = new byte[] { size_0, size_1 };
 
-            short sizeLittleEn = BitConverter.ToInt16(bytes, 0);
-
-            return sizeLittleEn;
+            return BitConverter.ToInt16(bytes, 0);
         }
 
         public byte ComputePackChecksum(byte[] dataPack, int size)
@@ -24,14 +22,12 @@ namespace QUATELIN
             for (int index = 0; index <= size; ++index)
                 checksum ^= dataPack[index];
 
-            return checksum = (byte)~checksum;
+            return (byte)~checksum;
         }
 
         public int ConcatenateBytes(byte byteA, byte byteB)
         {
-            int number = byteA << 4 | byteB;
-
-            return number;
+            return byteA << 4 | byteB;
         }
 
         public byte ReadStatusCodeFromByte(byte b)
@@ -67,7 +63,7 @@ namespace QUATELIN
             int index = 0;
             packRequest[index++] = preamble;
 
-            packRequest[index++] = Convert.ToByte(ConcatenateBytes((byte)0b1110, requestPackId));
+            packRequest[index++] = Convert.ToByte(ConcatenateBytes(0b1110, requestPackId));
 
             byte[] biteSize = BitConverter.GetBytes(payload.Length);
             biteSize.Reverse();
@@ -166,7 +162,7 @@ namespace QUATELIN
         {
             var ba = new BitArray(8);
 
-            ba[0] = algoMode == TRACKING_ALGO_MODE.LOCAL ? false : true;
+            ba[0] = algoMode != TRACKING_ALGO_MODE.LOCAL;
 
             ba[1] = wired;
 
@@ -181,9 +177,9 @@ namespace QUATELIN
 
 
 
-            ba[7] = sideFirstDevice == HAND_SIDE.LEFT ? false : true;
+            ba[7] = sideFirstDevice != HAND_SIDE.LEFT;
 
-            ba[6] = sideSecondDevice == HAND_SIDE.LEFT ? false : true;
+            ba[6] = sideSecondDevice != HAND_SIDE.LEFT;
 
             // set the bit if the algo is local
             if (algoMode == TRACKING_ALGO_MODE.LOCAL)
@@ -371,7 +367,7 @@ namespace QUATELIN
 
         public bool ValidateChecksumPack(byte[] pack, byte checksumResponce)
         {
-            bool notValid = ComputePackChecksum(pack, pack.Length - 2).Equals(checksumResponce) ? false : true;
+            bool notValid = !ComputePackChecksum(pack, pack.Length - 2).Equals(checksumResponce);
             return notValid;
         }
 
@@ -384,7 +380,7 @@ namespace QUATELIN
         public static string ComposeCalibrationMessage(HAND_SIDE handSide, String packName, int value)
         {
             string msg = packName + ":";
-            msg += (HAND_SIDE)handSide == HAND_SIDE.LEFT ? "1" : "0";
+            msg += handSide == HAND_SIDE.LEFT ? "1" : "0";
 
             msg += ":";
             msg += value.ToString();

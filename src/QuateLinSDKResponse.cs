@@ -187,7 +187,7 @@ namespace QUATELIN
 
         public void Validate()
         {
-            InvalidPackIdIntegrity = RawPackId == RawRequestPackId ? false : true;
+            InvalidPackIdIntegrity = RawPackId != RawRequestPackId;
 
             if (InvalidChecksum || InvalidPackIdIntegrity || InvalidPayloadSize || StatusCode != STATUS_CODE.NO_ERROR)
             {

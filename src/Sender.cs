@@ -7,14 +7,10 @@ namespace QUATELIN
 {
     public class Sender
     {
-        private readonly QuatelinSdkProtocol quatelinSdkProtocol = new QuatelinSdkProtocol();
-
         public void EnableRunOn(Int32 ID)
         {
             try
             {
-                byte[] updateMode = quatelinSdkProtocol.RequestEnableRunning(true, false, TRACK_DATA_SELECTION.IMUTemperature, TRACKING_ALGO_MODE.REMOTE, HAND_SIDE.RIGHT, HAND_SIDE.LEFT);
-                
                 Communication._quatelinCommunication.SendPackToSDK(QuatelinSdkConstants.ENABLING_RUNNING_ON, ID);
                 QuatelinLogger.Log(LogLevel.DEBUG, PackTag.REQ, Utils.logHexPack(QuatelinSdkConstants.ENABLING_RUNNING_ON), (DeviceID)ID, PackDescription.EnableRunning);
 
@@ -30,8 +26,6 @@ namespace QUATELIN
             try
             {
                 // send the enable / disable running command
-                byte[] updateMode = quatelinSdkProtocol.RequestEnableRunning(false, false, TRACK_DATA_SELECTION.IMUTemperature, TRACKING_ALGO_MODE.REMOTE, HAND_SIDE.RIGHT, HAND_SIDE.LEFT);
-                
                 Communication._quatelinCommunication.SendPackToSDK(QuatelinSdkConstants.ENABLING_RUNNING_OFF, ID);
                 QuatelinLogger.Log(LogLevel.DEBUG, PackTag.REQ, Utils.logHexPack(QuatelinSdkConstants.ENABLING_RUNNING_OFF), (DeviceID)ID, PackDescription.EnableRunning);
             }

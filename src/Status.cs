@@ -90,7 +90,7 @@ namespace QUATELIN {
                 content: StatusCode.BATTERY_TOO_LOW.ToString(),
                 deviceID: (DeviceID)deviceID);
             SetStatusCode(StatusCode.BATTERY_TOO_LOW);
-            DisconnectDevice((int)deviceID);
+            DisconnectDevice(deviceID);
         }
 
         // check thimbles
@@ -102,7 +102,7 @@ namespace QUATELIN {
                 content: StatusCode.CONNECT_THIMBLE.ToString(),
                 deviceID: (DeviceID)deviceID);
             SetStatusCode(StatusCode.CONNECT_THIMBLE);
-            DisconnectDevice((int)deviceID);
+            DisconnectDevice(deviceID);
         }
         if (!AllThimblesOk(deviceID))
         {
@@ -112,7 +112,7 @@ namespace QUATELIN {
                 content: StatusCode.WRONG_THIMBLES.ToString(),
                 deviceID: (DeviceID)deviceID);
             SetStatusCode(StatusCode.WRONG_THIMBLES);
-            DisconnectDevice((int)deviceID);
+            DisconnectDevice(deviceID);
         }
 
         // check charging
@@ -124,7 +124,7 @@ namespace QUATELIN {
                 packTag: PackTag.RES,
                 content: StatusCode.RUNNING_DEVICE_CHARGING.ToString(),
                 deviceID: (DeviceID)deviceID);
-            DisconnectDevice((int)deviceID);
+            DisconnectDevice(deviceID);
             SetStatusCode(StatusCode.RUNNING_DEVICE_CHARGING);
         }
 
@@ -146,9 +146,9 @@ namespace QUATELIN {
     public void ManageDeviceFirmwareResponse(byte[] dataPack, int deviceID) {
       byte[] fv = new ArraySegment<byte>(dataPack, 5, 6).ToArray();
       TDFwVersion tdFwVersion = new TDFwVersion {
-        Master = string.Format("{0}.{1}", Convert.ToInt32(fv[0]), Convert.ToInt32(fv[1])),
-        Slave1 = string.Format("{0}.{1}", Convert.ToInt32(fv[2]), Convert.ToInt32(fv[3])),
-        Slave2 = string.Format("{0}.{1}", Convert.ToInt32(fv[4]), Convert.ToInt32(fv[5]))
+        Master = string.Format("{0}.{1}", fv[0], fv[1]),
+        Slave1 = string.Format("{0}.{1}", fv[2], fv[3]),
+        Slave2 = string.Format("{0}.{1}", fv[4], fv[5])
       };
 
       if (tdFwVersion.Master.Equals(tdFwVersion.Slave1) & tdFwVersion.Master.Equals(tdFwVersion.Slave2)) {
@@ -219,13 +219,13 @@ namespace QUATELIN {
       byte[] imuSampleRate = new ArraySegment<byte>(dataPack, 5, 3).ToArray();
       TDImuSampleRate tdImuSampleRate = new TDImuSampleRate
       {
-        Master = Convert.ToInt32(imuSampleRate[0]),
-        Slave1 = Convert.ToInt32(imuSampleRate[1]),
-        Slave2 = Convert.ToInt32(imuSampleRate[2])
+        Master = imuSampleRate[0],
+        Slave1 = imuSampleRate[1],
+        Slave2 = imuSampleRate[2]
       };
 
       if (tdImuSampleRate.Master.Equals(tdImuSampleRate.Slave1) && tdImuSampleRate.Master.Equals(tdImuSampleRate.Slave2)) {
-        if (tdImuSampleRate.Master == Convert.ToInt32((byte)TrackingCommons._imuSampleRate_Standalone))
+        if (tdImuSampleRate.Master == (int)TrackingCommons._imuSampleRate_Standalone)
         {
           QuatelinLogger.Log(
             logLevel: LogLevel.DEBUG,
@@ -286,7 +286,7 @@ namespace QUATELIN {
           packTag: PackTag.RES,
           content: "Error while setting IMU Sample Rate! DEVICE DISCONNECTED",
           deviceID: (DeviceID)deviceID);
-        DisconnectDevice((int)deviceID);
+        DisconnectDevice(deviceID);
         _statusDevices.StatusCode = StatusCode.SET_IMU_SAMPLE_RATE_ERROR;
         NotifyStatus();
         SetRightState();
@@ -353,7 +353,7 @@ namespace QUATELIN {
             content: new_code.ToString(),
             deviceID: (DeviceID)deviceID
           );
-          DisconnectDevice((int)deviceID);
+          DisconnectDevice(deviceID);
         }
         else
         {

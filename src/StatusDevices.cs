@@ -177,12 +177,12 @@ namespace QUATELIN
                     this.isConnected = touchDiver.isConnected;
                     this.isChargeComplete = touchDiver.ChargeComplete;
                     this.isChargerDetected = touchDiver.ChargeDetected;
-                    this.isMasterConnected = touchDiver.sensorMaster.SensorIDNotFound ? false : true;
-                    this.isSlave1Connected = touchDiver.sensorSlave1.SensorIDNotFound ? false : true;
-                    this.isSlave2Connected = touchDiver.sensorSlave2.SensorIDNotFound ? false : true;
-                    this.isMasterThimbleWrong = touchDiver.sensorMaster.SensorID == 3 ? true : false;
-                    this.isSlave1ThimbleWrong = touchDiver.sensorSlave1.SensorID == 3 ? true : false;
-                    this.isSlave2ThimbleWrong = touchDiver.sensorSlave2.SensorID == 3 ? true : false;
+                    this.isMasterConnected = !touchDiver.sensorMaster.SensorIDNotFound;
+                    this.isSlave1Connected = !touchDiver.sensorSlave1.SensorIDNotFound;
+                    this.isSlave2Connected = !touchDiver.sensorSlave2.SensorIDNotFound;
+                    this.isMasterThimbleWrong = touchDiver.sensorMaster.SensorID == 3;
+                    this.isSlave1ThimbleWrong = touchDiver.sensorSlave1.SensorID == 3;
+                    this.isSlave2ThimbleWrong = touchDiver.sensorSlave2.SensorID == 3;
                     this.isMasterEepromPresent = touchDiver.sensorMaster.EepromFound;
                     this.isSlave1EepromPresent = touchDiver.sensorSlave1.EepromFound;
                     this.isSlave2EepromPresent = touchDiver.sensorSlave2.EepromFound;
@@ -223,7 +223,7 @@ namespace QUATELIN
 
             public object Clone()
             {
-                return (Device)this.MemberwiseClone();
+                return this.MemberwiseClone();
             }
         }
     }

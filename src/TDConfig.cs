@@ -180,7 +180,7 @@ namespace QUATELIN
             if (statusPacket.Length < 10)
                 return;
 
-            this.DeviceID = System.Convert.ToInt32(statusPacket[0]);
+            this.DeviceID = statusPacket[0];
             byte[] data = statusPacket.Skip(1).ToArray();
 
             byte[] masterBytes = new System.ArraySegment<byte>(data, 0, 3).ToArray();
@@ -231,7 +231,7 @@ namespace QUATELIN
             bool[] firstStatusByte = Utils.GetBitArray(statusBytes[1]);
             bool[] secondStatusByte = Utils.GetBitArray(statusBytes[2]);
 
-            BatteryLevel = System.Convert.ToInt32(statusBytes[0]);
+            BatteryLevel = statusBytes[0];
             ChargeDetected = firstStatusByte[0];
             ChargeComplete = firstStatusByte[1];
             ConfigIntegrityFault = firstStatusByte[2];

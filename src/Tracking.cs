@@ -81,12 +81,12 @@ namespace QUATELIN
             if (isRight)
             {
                 getOutputs_Right(ref data);
-                _PERCENTAGE_CLOSURES = data.outputbus_b.PERCENTAGE_CLOSURES; ;
+                _PERCENTAGE_CLOSURES = data.outputbus_b.PERCENTAGE_CLOSURES;
             }
             else
             {
                 getOutputs_Left(ref data);
-                _PERCENTAGE_CLOSURES_SX = data.outputbus_b.PERCENTAGE_CLOSURES; ;
+                _PERCENTAGE_CLOSURES_SX = data.outputbus_b.PERCENTAGE_CLOSURES;
             }
 
             MappingOutputsReadyEventArgs args = new MappingOutputsReadyEventArgs(data, handSide);

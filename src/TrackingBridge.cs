@@ -151,7 +151,7 @@ namespace QUATELIN
                 return;
             }
 
-            byte errors = Convert.ToByte(externalFingerTrackingInputs[5]);
+            byte errors = externalFingerTrackingInputs[5];
             bool[] errors_bits = Utils.GetBitArray(errors);
             bool checkSensorError = TrackingCommons.CheckErrorsSensorDiagMask(errors, errors_bits, deviceID);
             TrackingCommons.CheckConsecutiveTrackingError(checkSensorError, deviceID, deviceID == 0, errors, externalFingerTrackingInputs);
@@ -233,8 +233,8 @@ namespace QUATELIN
             }
 
             byte NumPack = dataPack[4];
-            int PayloadDataSingleForeRaw = 53;
-            int packCount = Math.Min((int)NumPack, (dataPack.Length - 6) / PayloadDataSingleForeRaw);
+            int SampleSize = 53;
+            int packCount = Math.Min(NumPack, (dataPack.Length - 6) / SampleSize);
 
             for (int i = 0; i < packCount; i++)
             {
@@ -246,63 +246,62 @@ namespace QUATELIN
                 TrackingData wri_ImuData = new TrackingData();
 
 
-                int TimeStamp = dataPack[6 + i * PayloadDataSingleForeRaw];
+                int TimeStamp = dataPack[6 + i * SampleSize];
 
                 // 1) acceleration Unit conversion from [raw] to [g]: X*2*FS_sensor_Divider/2^(bitWidth)= X*0.000122 (sensor 2g 16bit)
-                idx_ImuData.accelX = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[7 + i * PayloadDataSingleForeRaw], dataPack[8 + i * PayloadDataSingleForeRaw]));
-                idx_ImuData.accelY = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[9 + i * PayloadDataSingleForeRaw], dataPack[10 + i * PayloadDataSingleForeRaw]));
-                idx_ImuData.accelZ = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[11 + i * PayloadDataSingleForeRaw], dataPack[12 + i * PayloadDataSingleForeRaw]));
+                idx_ImuData.accelX = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[7 + i * SampleSize], dataPack[8 + i * SampleSize]));
+                idx_ImuData.accelY = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[9 + i * SampleSize], dataPack[10 + i * SampleSize]));
+                idx_ImuData.accelZ = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[11 + i * SampleSize], dataPack[12 + i * SampleSize]));
 
                 // 2) Gyroscope  Unit conversion from [raw] to [dps]:X*2000/2^(bitWidth) = X*0.07 (sensor 1000dps 16bit)
-                idx_ImuData.gyroX = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[13 + i * PayloadDataSingleForeRaw], dataPack[14 + i * PayloadDataSingleForeRaw]));
-                idx_ImuData.gyroY = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[15 + i * PayloadDataSingleForeRaw], dataPack[16 + i * PayloadDataSingleForeRaw]));
-                idx_ImuData.gyroZ = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[17 + i * PayloadDataSingleForeRaw], dataPack[18 + i * PayloadDataSingleForeRaw]));
+                idx_ImuData.gyroX = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[13 + i * SampleSize], dataPack[14 + i * SampleSize]));
+                idx_ImuData.gyroY = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[15 + i * SampleSize], dataPack[16 + i * SampleSize]));
+                idx_ImuData.gyroZ = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[17 + i * SampleSize], dataPack[18 + i * SampleSize]));
 
                 // ToF
-                idx_ImuData.TOF = dataPack[19 + i * PayloadDataSingleForeRaw];
+                idx_ImuData.TOF = dataPack[19 + i * SampleSize];
 
                 // 1) acceleration Unit conversion from [raw] to [g]: X*2*FS_sensor_Divider/2^(bitWidth)= X*0.000122 (sensor 2g 16bit)
-                mid_ImuData.accelX = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[20 + i * PayloadDataSingleForeRaw], dataPack[21 + i * PayloadDataSingleForeRaw]));
-                mid_ImuData.accelY = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[22 + i * PayloadDataSingleForeRaw], dataPack[23 + i * PayloadDataSingleForeRaw]));
-                mid_ImuData.accelZ = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[24 + i * PayloadDataSingleForeRaw], dataPack[25 + i * PayloadDataSingleForeRaw]));
+                mid_ImuData.accelX = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[20 + i * SampleSize], dataPack[21 + i * SampleSize]));
+                mid_ImuData.accelY = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[22 + i * SampleSize], dataPack[23 + i * SampleSize]));
+                mid_ImuData.accelZ = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[24 + i * SampleSize], dataPack[25 + i * SampleSize]));
 
                 // 2) Gyroscope Unit conversion from [raw] to [dps]:X*2000/2^(bitWidth) = X*0.07 (sensor 1000dps 16bit)
-                mid_ImuData.gyroX = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[26 + i * PayloadDataSingleForeRaw], dataPack[27 + i * PayloadDataSingleForeRaw]));
-                mid_ImuData.gyroY = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[28 + i * PayloadDataSingleForeRaw], dataPack[29 + i * PayloadDataSingleForeRaw]));
-                mid_ImuData.gyroZ = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[30 + i * PayloadDataSingleForeRaw], dataPack[31 + i * PayloadDataSingleForeRaw]));
+                mid_ImuData.gyroX = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[26 + i * SampleSize], dataPack[27 + i * SampleSize]));
+                mid_ImuData.gyroY = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[28 + i * SampleSize], dataPack[29 + i * SampleSize]));
+                mid_ImuData.gyroZ = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[30 + i * SampleSize], dataPack[31 + i * SampleSize]));
 
                 // ToF
-                mid_ImuData.TOF = dataPack[32 + i * PayloadDataSingleForeRaw];
+                mid_ImuData.TOF = dataPack[32 + i * SampleSize];
 
                 // 1) acceleration Unit conversion from [raw] to [g]: X*2*FS_sensor_Divider/2^(bitWidth)= X*0.000122 (sensor 2g 16bit)
-                pin_ImuData.accelX = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[33 + i * PayloadDataSingleForeRaw], dataPack[34 + i * PayloadDataSingleForeRaw]));
-                pin_ImuData.accelY = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[35 + i * PayloadDataSingleForeRaw], dataPack[36 + i * PayloadDataSingleForeRaw]));
-                pin_ImuData.accelZ = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[37 + i * PayloadDataSingleForeRaw], dataPack[38 + i * PayloadDataSingleForeRaw]));
+                pin_ImuData.accelX = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[33 + i * SampleSize], dataPack[34 + i * SampleSize]));
+                pin_ImuData.accelY = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[35 + i * SampleSize], dataPack[36 + i * SampleSize]));
+                pin_ImuData.accelZ = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[37 + i * SampleSize], dataPack[38 + i * SampleSize]));
 
                 // 2) Gyroscope Unit conversion from [raw] to [dps]:X*2000/2^(bitWidth) = X*0.07 (sensor 1000dps 16bit)
-                pin_ImuData.gyroX = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[39 + i * PayloadDataSingleForeRaw], dataPack[40 + i * PayloadDataSingleForeRaw]));
-                pin_ImuData.gyroY = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[41 + i * PayloadDataSingleForeRaw], dataPack[42 + i * PayloadDataSingleForeRaw]));
-                pin_ImuData.gyroZ = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[43 + i * PayloadDataSingleForeRaw], dataPack[44 + i * PayloadDataSingleForeRaw]));
+                pin_ImuData.gyroX = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[39 + i * SampleSize], dataPack[40 + i * SampleSize]));
+                pin_ImuData.gyroY = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[41 + i * SampleSize], dataPack[42 + i * SampleSize]));
+                pin_ImuData.gyroZ = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[43 + i * SampleSize], dataPack[44 + i * SampleSize]));
 
                 // ToF
-                pin_ImuData.TOF = dataPack[45 + i * PayloadDataSingleForeRaw];
+                pin_ImuData.TOF = dataPack[45 + i * SampleSize];
 
                 //Wrist IMU
 
                 // 1) acceleration Unit conversion from [raw] to [g]: X*2*FS_sensor_Divider/2^(bitWidth)= X*0.000122 (sensor 2g 16bit)
-                wri_ImuData.accelX = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[46 + i * PayloadDataSingleForeRaw], dataPack[47 + i * PayloadDataSingleForeRaw]));
-                wri_ImuData.accelY = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[48 + i * PayloadDataSingleForeRaw], dataPack[49 + i * PayloadDataSingleForeRaw]));
-                wri_ImuData.accelZ = (float)(0.000122 * (float)Utils.ToInt16bitlittleEnd(dataPack[50 + i * PayloadDataSingleForeRaw], dataPack[51 + i * PayloadDataSingleForeRaw]));
+                wri_ImuData.accelX = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[46 + i * SampleSize], dataPack[47 + i * SampleSize]));
+                wri_ImuData.accelY = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[48 + i * SampleSize], dataPack[49 + i * SampleSize]));
+                wri_ImuData.accelZ = (float)(0.000122 * Utils.ToInt16bitlittleEnd(dataPack[50 + i * SampleSize], dataPack[51 + i * SampleSize]));
 
                 // 2) Gyroscope Unit conversion from [raw] to [dps]:X*2000/2^(bitWidth) = X*0.07 (sensor 1000dps 16bit)
-                wri_ImuData.gyroX = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[52 + i * PayloadDataSingleForeRaw], dataPack[53 + i * PayloadDataSingleForeRaw]));
-                wri_ImuData.gyroY = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[54 + i * PayloadDataSingleForeRaw], dataPack[55 + i * PayloadDataSingleForeRaw]));
-                wri_ImuData.gyroZ = (float)(0.07 * (float)Utils.ToInt16bitlittleEnd(dataPack[56 + i * PayloadDataSingleForeRaw], dataPack[57 + i * PayloadDataSingleForeRaw]));
+                wri_ImuData.gyroX = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[52 + i * SampleSize], dataPack[53 + i * SampleSize]));
+                wri_ImuData.gyroY = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[54 + i * SampleSize], dataPack[55 + i * SampleSize]));
+                wri_ImuData.gyroZ = (float)(0.07 * Utils.ToInt16bitlittleEnd(dataPack[56 + i * SampleSize], dataPack[57 + i * SampleSize]));
 
                 // ToF
-                wri_ImuData.TOF = dataPack[58 + i * PayloadDataSingleForeRaw];
+                wri_ImuData.TOF = dataPack[58 + i * SampleSize];
 
-                double TimestampRawTrackingPkt = EpochNow + 10 * i;
                 if (Communication.rawData2Client)
                 {
                     HAND_SIDE handSide = (Id == 0) ? HAND_SIDE.RIGHT : HAND_SIDE.LEFT;
@@ -554,28 +553,28 @@ namespace QUATELIN
 
 
             Byte right_index = _payloadRight.FingerTrackingOutputs.outputbus_b.OUTPUT_I;
-            Tracking += Convert.ToInt32(right_index).ToString() + ":";
+            Tracking += right_index.ToString() + ":";
 
             Byte right_pinky = _payloadRight.FingerTrackingOutputs.outputbus_b.OUTPUT_P;
-            Tracking += Convert.ToInt32(right_pinky).ToString() + ":";
+            Tracking += right_pinky.ToString() + ":";
 
             int right_thumb_x = (int)TrackingCommons.Map2Interval(_payloadRight.FingerTrackingOutputs.outputbus_b.ABDUCTION_THUMB_X, 0.0f, 1.0f, 0.0f, 255.0f);
             Tracking += right_thumb_x.ToString() + ":";
 
             Byte right_middle = _payloadRight.FingerTrackingOutputs.outputbus_b.OUTPUT_M;
-            Tracking += Convert.ToInt32(right_middle).ToString() + ":";
+            Tracking += right_middle.ToString() + ":";
 
             Byte left_index = _payloadLeft.FingerTrackingOutputs.outputbus_b.OUTPUT_I;
-            Tracking += Convert.ToInt32(left_index).ToString() + ":";
+            Tracking += left_index.ToString() + ":";
 
             Byte left_pinky = _payloadLeft.FingerTrackingOutputs.outputbus_b.OUTPUT_P;
-            Tracking += Convert.ToInt32(left_pinky).ToString() + ":";
+            Tracking += left_pinky.ToString() + ":";
 
             int left_thumb_x = (int)TrackingCommons.Map2Interval(_payloadLeft.FingerTrackingOutputs.outputbus_b.ABDUCTION_THUMB_X, 0.0f, 1.0f, 0.0f, 255.0f);
             Tracking += left_thumb_x.ToString() + ":";
 
             Byte left_middle = _payloadLeft.FingerTrackingOutputs.outputbus_b.OUTPUT_M;
-            Tracking += Convert.ToInt32(left_middle).ToString();
+            Tracking += left_middle.ToString();
 
             Tracking = "Tracking:TrackType1:" + Tracking + "~";
 

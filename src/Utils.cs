@@ -128,11 +128,7 @@ namespace QUATELIN
         //two's complement
         public static int ToInt16bitlittleEnd(byte data_l, byte data_h)
         {
-            int response = 0;
-            int a = Convert.ToInt32(data_l);
-            int b = Convert.ToInt32(data_h);
-
-            response = a + (b << 8);
+            int response = data_l + (data_h << 8);
             response += 32768;
 
             response %= 65536;
@@ -183,34 +179,30 @@ namespace QUATELIN
 
         public static float ConvertImuTemperature(byte[] data)
         {
-            byte l = data[0];
-            byte h = data[1];
-            int bitL_int = Convert.ToInt32(l);
-            int bitH_int = Convert.ToInt32(h);
+            int bitL_int = data[0];
+            int bitH_int = data[1];
 
             if (bitH_int <= 127)
             {
-                return (float)Math.Round(((bitH_int * 10 + bitL_int) * ((float)1 / 256) + 25), 2);
+                return (float)Math.Round(((bitH_int * 10 + bitL_int) * (1f / 256) + 25), 2);
             }
             else
             {
 
-                return (float)Math.Round((((bitH_int - 5) * 10 + (bitL_int - 13)) * ((float)1 / 256) + 25), 2);
+                return (float)Math.Round((((bitH_int - 5) * 10 + (bitL_int - 13)) * (1f / 256) + 25), 2);
             }
         }
 
         public static float ConvertToFRange(byte[] data)
         {
-            return Convert.ToInt32(data[0]);
+            return data[0];
         }
 
         public static float ConvertSensorTemperature(byte[] data)
         {
 
-            byte l = data[0];
-            byte h = data[1];
-            int bl_int = Convert.ToInt32(l);
-            int bh_int = Convert.ToInt32(h);
+            int bl_int = data[0];
+            int bh_int = data[1];
 
             return (bh_int * 10 + bl_int);
 
@@ -218,10 +210,8 @@ namespace QUATELIN
 
         public static float ConvertFSAR(byte[] data)
         {
-            byte l = data[0];
-            byte h = data[1];
-            int bl_int = Convert.ToInt32(l);
-            int bh_int = Convert.ToInt32(h);
+            int bl_int = data[0];
+            int bh_int = data[1];
 
             return (bh_int * 10 + bl_int);
 
@@ -229,8 +219,7 @@ namespace QUATELIN
 
         public static float ConvertLocalClosureValue(byte data)
         {
-            int i = Convert.ToInt32(data);
-            float value = (i * 100.0f) / 255.0f;
+            float value = (data * 100.0f) / 255.0f;
 
             return (float)Math.Round(value, 2);
         }
@@ -260,13 +249,9 @@ namespace QUATELIN
             double te = 1.0 / sampleRate;
             double filterConst = te / (dt + te);
 
-            double inputDatadb = 0.0;
-            inputDatadb = inputData;
-            double data = lowPassFilterData;
-            data = filterConst * inputDatadb + (1.0 - filterConst) * data;
-            lowPassFilterData = data;
+            lowPassFilterData = filterConst * inputData + (1.0 - filterConst) * lowPassFilterData;
 
-            return (byte)data;
+            return (byte)lowPassFilterData;
         }
         public static class FileManagment
         {
