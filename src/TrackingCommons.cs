@@ -73,26 +73,26 @@ namespace QUATELIN
             return string.Join(":", summedValues);
         }
 
-        public static bool CheckErrorsSensorDiagMask(byte dialogMaskByte, bool[] bitDialogMask, int deviceId)
+        public static bool CheckErrorsSensorDiagMask(byte diagMaskByte, bool[] bitDiagMask, int deviceId)
         {
             StatusDevices.Device device = deviceId == 0 ? Status._statusDevices.firstDevice : Status._statusDevices.secondDevice;
             bool hasError = false;
 
-            for (int bit = 1; bit < bitDialogMask.Length; bit++)
+            for (int bit = 1; bit < bitDiagMask.Length; bit++)
             {
                 switch (bit)
                 {
                     case 2:
                     case 3:
-                        if (device.isSlave2Connected && bitDialogMask[bit]) hasError = true;
+                        if (device.isSlave2Connected && bitDiagMask[bit]) hasError = true;
                         break;
                     case 4:
                     case 5:
-                        if (device.isSlave1Connected && bitDialogMask[bit]) hasError = true;
+                        if (device.isSlave1Connected && bitDiagMask[bit]) hasError = true;
                         break;
                     case 6:
                     case 7:
-                        if (device.isMasterConnected && bitDialogMask[bit]) hasError = true;
+                        if (device.isMasterConnected && bitDiagMask[bit]) hasError = true;
                         break;
                     default:
                         hasError = false;
@@ -101,12 +101,12 @@ namespace QUATELIN
             }
 
             if (hasError)
-                QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, Utils.hexToString(new byte[] { dialogMaskByte }), (DeviceID)deviceId, PackDescription.None);
+                QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, Utils.hexToString(new byte[] { diagMaskByte }), (DeviceID)deviceId, PackDescription.None);
 
             return hasError;
         }
 
-        public static void CheckConsecutiveTrackingError(bool errorTrackingPack, int deviceID, bool isRight, byte sensorDialogMask, byte[] dataPack)
+        public static void CheckConsecutiveTrackingError(bool errorTrackingPack, int deviceID, bool isRight, byte sensorDiagMask, byte[] dataPack)
         {
             if (!errorTrackingPack)
                 consecutiveErrors[deviceID] = 0;
@@ -118,7 +118,7 @@ namespace QUATELIN
                 Status.SetStatusCode(StatusCode.CONSECUTIVE_TRACKING_ERRORS);
                 Status.NotifyStatus(false);
 
-                string maskString = Utils.hexToString(new byte[] { sensorDialogMask });
+                string maskString = Utils.hexToString(new byte[] { sensorDiagMask });
                 string packString = Utils.logHexPack(dataPack);
                 string logMessage = "10 Consecutive errors! Device disconnected! (" + maskString + ") : " + packString;
                 QuatelinLogger.Log(LogLevel.ERROR, PackTag.RES, logMessage, (DeviceID)deviceID, PackDescription.None);

@@ -65,10 +65,10 @@ namespace QUATELIN
 
             packRequest[index++] = Convert.ToByte(ConcatenateBytes(0b1110, requestPackId));
 
-            byte[] biteSize = BitConverter.GetBytes(payload.Length);
-            biteSize.Reverse();
-            packRequest[index++] = biteSize[0];
-            packRequest[index++] = biteSize[1];
+            byte[] sizeBytes = BitConverter.GetBytes(payload.Length);
+            sizeBytes.Reverse();
+            packRequest[index++] = sizeBytes[0];
+            packRequest[index++] = sizeBytes[1];
 
             Array.Copy(payload, 0, packRequest, index, payload.Length);
             index += payload.Length;
@@ -107,9 +107,9 @@ namespace QUATELIN
             return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_GET_CONNECTED_DEVICES);
         }
 
-        public byte[] RequestSelectDeviceToConnect(byte[] devicesMacddress)
+        public byte[] RequestSelectDeviceToConnect(byte[] devicesMacAddress)
         {
-            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_CONNECT_DEVICE, devicesMacddress);
+            return Request((byte)PREAMBLE.DONGLE, (byte)RequestPackIdDongle.BLE_CONNECT_DEVICE, devicesMacAddress);
         }
 
         public byte[] RequestGetFirmwareRev()
@@ -144,9 +144,9 @@ namespace QUATELIN
             return Request((byte)PREAMBLE.DEVICE, (byte)RequestPackIdDevice.CONNECTION_CONFIRM);
         }
 
-        public byte[] RequestPingDevice(byte[] deviceMacddress)
+        public byte[] RequestPingDevice(byte[] deviceMacAddress)
         {
-            return Request((byte)PREAMBLE.DEVICE, (byte)RequestPackIdDevice.PING, deviceMacddress);
+            return Request((byte)PREAMBLE.DEVICE, (byte)RequestPackIdDevice.PING, deviceMacAddress);
         }
 
         public byte[] RequestEnableRunning(bool flagRun, bool wired, TRACK_DATA_SELECTION trackDataSelection, TRACKING_ALGO_MODE algoMode, HAND_SIDE sideFirstDevice, HAND_SIDE sideSecondDevice)
@@ -365,9 +365,9 @@ namespace QUATELIN
             return responses;
         }
 
-        public bool ValidateChecksumPack(byte[] pack, byte checksumResponce)
+        public bool ValidateChecksumPack(byte[] pack, byte checksumResponse)
         {
-            bool notValid = !ComputePackChecksum(pack, pack.Length - 2).Equals(checksumResponce);
+            bool notValid = !ComputePackChecksum(pack, pack.Length - 2).Equals(checksumResponse);
             return notValid;
         }
 
